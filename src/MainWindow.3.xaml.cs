@@ -9,6 +9,7 @@ using Microsoft.Win32;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
+using static AudioMapper.MixedWaveProvider;
 
 namespace AudioMapper;
 
