@@ -328,7 +328,8 @@ public partial class MainWindow : Window
         }
 
         SyncRouteButtonsFromState();
-        SetStatus("Preset Loaded", $"Applied {((ComboBoxItem)PresetComboBox.SelectedItem).Content}.");
+        UpdateUiFromState();
+        SetStatus("Preset Loaded", $"Applied {((AudioMapperPreset)PresetComboBox.SelectedItem).Name}.");
         SyncRuntimeControls();
     }
 
@@ -394,8 +395,14 @@ public partial class MainWindow : Window
             mixedWaveProvider.MidGain = (float)sliderMidGain.Value;
             mixedWaveProvider.SideGain = (float)sliderSideGain.Value;
             mixedWaveProvider.StereoPan = (float)sliderStereoPan.Value;
+            mixedWaveProvider.DcFilterEnabled = _runtime!.Diagnostics.DcFilterEnabled;
+            ApplyProtectionGainsToMixer();
+            ApplyDynamicMixRuntimeState(resetStats: false);
         }
 
+        // The engine hands the safety state and the speaker EQ to the mixer.
+        ApplySpeakerEqSections();
+        _runtime!.Engine.AttachMixer(mixedWaveProvider);
         UpdateSliderReadouts();
         UpdatePairEqIndicators();
         UpdateDspChainText();

@@ -133,7 +133,7 @@ public partial class MainWindow : Window
 
     private string GetSelectedPresetTag()
     {
-        if (PresetComboBox.SelectedItem is ComboBoxItem item)
+        if (PresetComboBox.SelectedItem is AudioMapperPreset item)
         {
             // With no selection, or an item without a tag, the result is "custom".
             return item.Tag?.ToString() ?? "custom";
@@ -146,7 +146,7 @@ public partial class MainWindow : Window
     {
         foreach (var obj in PresetComboBox.Items)
         {
-            if (obj is ComboBoxItem item &&
+            if (obj is AudioMapperPreset item &&
                 string.Equals(item.Tag?.ToString(), presetTag, StringComparison.OrdinalIgnoreCase))
             {
                 PresetComboBox.SelectedItem = item;
@@ -177,14 +177,13 @@ public partial class MainWindow : Window
 
     private void SelectSpeakerConfiguration(int outputChannels)
     {
-        // If no item carries the normalized count as its tag, the current selection is left as it
+        // If no definition has the normalized count of output channels, the current selection is left as it
         // is.
         outputChannels = NormalizeSpeakerConfigurationChannels(outputChannels);
         foreach (var obj in SpeakerConfigComboBox.Items)
         {
-            if (obj is ComboBoxItem item &&
-                int.TryParse(item.Tag?.ToString(), out var channels) &&
-                channels == outputChannels)
+            if (obj is AudioCapture.SpeakerConfigDefinition item &&
+                item.GetOutChannels().Count == outputChannels)
             {
                 SpeakerConfigComboBox.SelectedItem = item;
                 return;

@@ -242,6 +242,7 @@ namespace AudioMapper
                     SetClipLight(RearRightClipLight, mixedWaveProvider.OutputCompressorReduction[5]);
                     SetClipLight(SideLeftClipLight, mixedWaveProvider.OutputCompressorReduction[6]);
                     SetClipLight(SideRightClipLight, mixedWaveProvider.OutputCompressorReduction[7]);
+                    UpdateSpeakerPairMonitors(mixedWaveProvider.GetLiveStats());
                 }
 
                 // This runs only after every display has read this tick's values, so no display

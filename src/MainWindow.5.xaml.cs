@@ -226,7 +226,7 @@ namespace AudioMapper
                 return;
             }
 
-            if (PresetComboBox.SelectedItem is not ComboBoxItem item)
+            if (PresetComboBox.SelectedItem is not AudioMapperPreset item)
             {
                 return;
             }
@@ -243,7 +243,7 @@ namespace AudioMapper
             // built-in preset name, and a null tag falls back to "custom".
             if (tag != null && tag.StartsWith("user:", StringComparison.OrdinalIgnoreCase))
             {
-                TryApplyCustomPreset(tag);
+                LoadSelectedNamedPreset();
             }
             else
             {
@@ -254,7 +254,7 @@ namespace AudioMapper
             RestartMappingIfRunning();
         }
 
-        private void SpeakerConfigComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void ApplySelectedSpeakerChannels()
         {
             if (!uiReady)
             {
@@ -262,9 +262,8 @@ namespace AudioMapper
             }
 
             var selectedOutputChannels = GetSelectedOutputChannels();
-            // Changing the layout replaces the active-speaker selection with the default map for
-            // the new channel count.
-            ApplyActiveSpeakerSelection(BuildDefaultActiveSpeakerMap(selectedOutputChannels), true);
+            // The selected definition has already set its active speakers, which give the channel
+            // count.
             SetStatus("Idle", $"Configured for {GetSpeakerConfigLabel(selectedOutputChannels)}.");
             RestartMappingIfRunning();
         }
@@ -457,6 +456,7 @@ namespace AudioMapper
             // Writes the slider to the output endpoint unless the change came from an endpoint
             // sync.
             ApplyDeviceVolumeToSelection();
+            _runtime!.Engine.MasterVolume = sliderMasterVolume.Value / 100.0;
             UpdateSliderReadouts();
             MarkPresetCustom();
         }

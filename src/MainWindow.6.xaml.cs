@@ -35,9 +35,9 @@ public partial class MainWindow : Window
     internal ProgressBar OutputLevelMeter = CreateMeter();
     internal TextBlock MasterVolumeValueText = new();
     /// <summary>
-    /// Master volume runs from 0 to 1. The per-channel level sliders below use the same range.
+    /// Master volume runs from 0 to 100, the output endpoint's volume in percent.
     /// </summary>
-    internal Slider sliderMasterVolume = CreateSlider(0, 1);
+    internal Slider sliderMasterVolume = CreateSlider(0, 100);
 
     internal Expander SessionExpander = new() { Header = "Sessions" };
     internal ScrollViewer SessionScrollViewer = new() { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = 240 };
@@ -45,6 +45,19 @@ public partial class MainWindow : Window
     internal TextBlock SelectedOutputText = new();
     internal TextBlock DeviceProfileText = new();
     internal ComboBox PresetComboBox = new() { Width = 200 };
+    internal TextBox PresetNameTextBox = new() { Width = 200 };
+    internal Button DeletePresetButton = new() { Content = "Delete" };
+    /// <summary>
+    /// Read-only: the current settings as an exported preset file holds them.
+    /// </summary>
+    internal TextBox PresetJsonPreview = new() { IsReadOnly = true, TextWrapping = TextWrapping.Wrap, MaxHeight = 160, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+
+    internal Button AddSpeakerLayoutButton = new() { Content = "Add" };
+    internal Button RenameSpeakerLayoutButton = new() { Content = "Rename" };
+    internal Button ModifySpeakerLayoutButton = new() { Content = "Edit" };
+    internal Button DeleteSpeakerLayoutButton = new() { Content = "Delete" };
+    internal Button ExportSpeakerLayoutButton = new() { Content = "Export" };
+    internal Button ImportSpeakerLayoutButton = new() { Content = "Import" };
 
     internal CheckBox SpeakerFrontLeftCheckBox = new() { Content = "FL" };
     internal CheckBox SpeakerFrontRightCheckBox = new() { Content = "FR" };
@@ -104,7 +117,8 @@ public partial class MainWindow : Window
     internal Slider sliderSideGain = CreateSlider(0, 2);
     internal TextBlock StereoPanValueText = new();
     /// <summary>
-    /// Pan, balance and fade sliders share the range -1 to 1, with 0 in the middle.
+    /// Pan and balance sliders share the range -1 to 1, with 0 in the middle. Level and fade
+    /// sliders are gains from 0 to 2, like mid and side.
     /// </summary>
     internal Slider sliderStereoPan = CreateSlider(-1, 1);
 
@@ -176,15 +190,15 @@ public partial class MainWindow : Window
     internal System.Windows.Shapes.Path FrontDensityHighArc = CreateArc();
     internal TextBlock FrontDensityRadialValueText = new();
     internal ProgressBar FrontLeftLevelMeter = CreateMeter();
-    internal Slider sliderFrontLeft = CreateSlider(0, 1);
+    internal Slider sliderFrontLeft = CreateSlider(0, 2);
     internal TextBlock FrontLeftValueText = new();
     internal ProgressBar FrontRightLevelMeter = CreateMeter();
-    internal Slider sliderFrontRight = CreateSlider(0, 1);
+    internal Slider sliderFrontRight = CreateSlider(0, 2);
     internal TextBlock FrontRightValueText = new();
     internal TextBlock FrontPairBalanceValueText = new();
     internal Slider sliderFrontPairBalance = CreateSlider(-1, 1);
     internal TextBlock FrontPairFadeValueText = new();
-    internal Slider sliderFrontPairFade = CreateSlider(-1, 1);
+    internal Slider sliderFrontPairFade = CreateSlider(0, 2);
     internal ProgressBar InputTargetCardMeter = CreateMeter();
     internal TextBlock InputTargetCardValueText = new();
     internal ProgressBar PreMasterCardMeter = CreateMeter();
@@ -216,15 +230,15 @@ public partial class MainWindow : Window
     internal System.Windows.Shapes.Path CenterDensityHighArc = CreateArc();
     internal TextBlock CenterDensityRadialValueText = new();
     internal ProgressBar CenterLevelMeter = CreateMeter();
-    internal Slider sliderCenter = CreateSlider(0, 1);
+    internal Slider sliderCenter = CreateSlider(0, 2);
     internal TextBlock CenterValueText = new();
     internal ProgressBar LfeLevelMeter = CreateMeter();
-    internal Slider sliderLFE = CreateSlider(0, 1);
+    internal Slider sliderLFE = CreateSlider(0, 2);
     internal TextBlock LfeValueText = new();
     internal TextBlock CenterLfeBalanceValueText = new();
     internal Slider sliderCenterLfeBalance = CreateSlider(-1, 1);
     internal TextBlock CenterLfeFadeValueText = new();
-    internal Slider sliderCenterLfeFade = CreateSlider(-1, 1);
+    internal Slider sliderCenterLfeFade = CreateSlider(0, 2);
     internal ProgressBar CenterPeakNormalizeMeter = CreateMeter();
     internal TextBlock CenterPeakNormalizeValueText = new();
     internal Ellipse CenterClipLight = CreateClipLight();
@@ -247,15 +261,15 @@ public partial class MainWindow : Window
     internal System.Windows.Shapes.Path RearDensityHighArc = CreateArc();
     internal TextBlock RearDensityRadialValueText = new();
     internal ProgressBar RearLeftLevelMeter = CreateMeter();
-    internal Slider sliderRearLeft = CreateSlider(0, 1);
+    internal Slider sliderRearLeft = CreateSlider(0, 2);
     internal TextBlock RearLeftValueText = new();
     internal ProgressBar RearRightLevelMeter = CreateMeter();
-    internal Slider sliderRearRight = CreateSlider(0, 1);
+    internal Slider sliderRearRight = CreateSlider(0, 2);
     internal TextBlock RearRightValueText = new();
     internal TextBlock RearPairBalanceValueText = new();
     internal Slider sliderRearPairBalance = CreateSlider(-1, 1);
     internal TextBlock RearPairFadeValueText = new();
-    internal Slider sliderRearPairFade = CreateSlider(-1, 1);
+    internal Slider sliderRearPairFade = CreateSlider(0, 2);
     internal ProgressBar RearLeftPeakNormalizeMeter = CreateMeter();
     internal TextBlock RearLeftPeakNormalizeValueText = new();
     internal Ellipse RearLeftClipLight = CreateClipLight();
@@ -278,15 +292,15 @@ public partial class MainWindow : Window
     internal System.Windows.Shapes.Path SideDensityHighArc = CreateArc();
     internal TextBlock SideDensityRadialValueText = new();
     internal ProgressBar SideLeftLevelMeter = CreateMeter();
-    internal Slider sliderSideLeft = CreateSlider(0, 1);
+    internal Slider sliderSideLeft = CreateSlider(0, 2);
     internal TextBlock SideLeftValueText = new();
     internal ProgressBar SideRightLevelMeter = CreateMeter();
-    internal Slider sliderSideRight = CreateSlider(0, 1);
+    internal Slider sliderSideRight = CreateSlider(0, 2);
     internal TextBlock SideRightValueText = new();
     internal TextBlock SidePairBalanceValueText = new();
     internal Slider sliderSidePairBalance = CreateSlider(-1, 1);
     internal TextBlock SidePairFadeValueText = new();
-    internal Slider sliderSidePairFade = CreateSlider(-1, 1);
+    internal Slider sliderSidePairFade = CreateSlider(0, 2);
     internal ProgressBar SideLeftPeakNormalizeMeter = CreateMeter();
     internal TextBlock SideLeftPeakNormalizeValueText = new();
     internal Ellipse SideLeftClipLight = CreateClipLight();
@@ -322,6 +336,100 @@ public partial class MainWindow : Window
     internal ComboBox CaptureDeviceComboBox = new() { Width = 220 };
     internal ComboBox OutputDeviceComboBox = new() { Width = 220 };
     internal ComboBox SpeakerConfigComboBox = new() { Width = 220 };
+    /// <summary>
+    /// Holds the capture and output combos; the Devices button shows and hides it.
+    /// </summary>
+    internal Grid DeviceSelectionGrid = new() { Visibility = Visibility.Collapsed };
+
+    internal TextBox SessionSearchBox = new() { Width = 200 };
+    /// <summary>
+    /// Lies over the empty search box and lets clicks through to it.
+    /// </summary>
+    internal TextBlock SessionSearchPlaceholder = new() { Text = "Search sessions", IsHitTestVisible = false, Opacity = 0.5, Margin = new Thickness(4, 2, 0, 0) };
+
+    /// <summary>
+    /// Per-speaker EQ of the front pair, enabled only in per-channel EQ mode. Slider names follow
+    /// the band: 31 … 500 Hz, then 1K … 16K.
+    /// </summary>
+    internal StackPanel FrontLeftEqSection = new() { IsEnabled = false };
+    internal TextBlock FrontLeftGainLabel = new() { Text = "0.0 dB" };
+    internal Slider sliderFrontLeftEq31 = CreateEqSlider();
+    internal Slider sliderFrontLeftEq62 = CreateEqSlider();
+    internal Slider sliderFrontLeftEq125 = CreateEqSlider();
+    internal Slider sliderFrontLeftEq250 = CreateEqSlider();
+    internal Slider sliderFrontLeftEq500 = CreateEqSlider();
+    internal Slider sliderFrontLeft1KckE = CreateEqSlider();
+    internal Slider sliderFrontLeft2KckE = CreateEqSlider();
+    internal Slider sliderFrontLeft4KckE = CreateEqSlider();
+    internal Slider sliderFrontLeft8KckE = CreateEqSlider();
+    internal Slider sliderFrontLeft16KckE = CreateEqSlider();
+    internal StackPanel FrontRightEqSection = new() { IsEnabled = false };
+    internal TextBlock FrontRightGainLabel = new() { Text = "0.0 dB" };
+    internal Slider sliderFrontRightEq31 = CreateEqSlider();
+    internal Slider sliderFrontRightEq62 = CreateEqSlider();
+    internal Slider sliderFrontRightEq125 = CreateEqSlider();
+    internal Slider sliderFrontRightEq250 = CreateEqSlider();
+    internal Slider sliderFrontRightEq500 = CreateEqSlider();
+    internal Slider sliderFrontRight1KckE = CreateEqSlider();
+    internal Slider sliderFrontRight2KckE = CreateEqSlider();
+    internal Slider sliderFrontRight4KckE = CreateEqSlider();
+    internal Slider sliderFrontRight8KckE = CreateEqSlider();
+    internal Slider sliderFrontRight16KckE = CreateEqSlider();
+
+    internal ToggleButton RearBalanceRearOnlyToggle = new() { Content = "Rear only" };
+    internal ToggleButton MasterBalanceRearOnlyToggle = new() { Content = "Master balance: rear only" };
+
+    /// <summary>
+    /// Safety on is the mixer's Protect stage; the nine sliders are its gain ceilings, 0..1.
+    /// </summary>
+    internal ToggleButton SafetyModeToggle = new() { Content = "Safety ON", IsChecked = true };
+    internal ToggleButton DcFilterToggle = new() { Content = "DC filter" };
+    internal TextBlock ProtectionStatusText = new() { TextWrapping = TextWrapping.Wrap };
+    internal Slider sliderFinalGuardMasterProtection = CreateProtectionSlider();
+    internal TextBlock ProtectionMasterValueText = new();
+    internal Slider sliderFinalGuardFrontLeft = CreateProtectionSlider();
+    internal TextBlock ProtectionFrontLeftValueText = new();
+    internal Slider sliderFinalGuardFrontRight = CreateProtectionSlider();
+    internal TextBlock ProtectionFrontRightValueText = new();
+    internal Slider sliderFinalGuardCenter = CreateProtectionSlider();
+    internal TextBlock ProtectionCenterValueText = new();
+    internal Slider sliderFinalGuardLfe = CreateProtectionSlider();
+    internal TextBlock ProtectionLfeValueText = new();
+    internal Slider sliderFinalGuardRearLeft = CreateProtectionSlider();
+    internal TextBlock ProtectionRearLeftValueText = new();
+    internal Slider sliderFinalGuardRearRight = CreateProtectionSlider();
+    internal TextBlock ProtectionRearRightValueText = new();
+    internal Slider sliderFinalGuardSideLeft = CreateProtectionSlider();
+    internal TextBlock ProtectionSideLeftValueText = new();
+    internal Slider sliderFinalGuardSideRight = CreateProtectionSlider();
+    internal TextBlock ProtectionSideRightValueText = new();
+
+    /// <summary>
+    /// Shown while the detailed monitors are on and the window is not compact.
+    /// </summary>
+    internal StackPanel DetailedMonitorsContent = new() { Visibility = Visibility.Collapsed };
+    internal TextBlock PreflightMetricsText = new() { TextWrapping = TextWrapping.Wrap, MaxWidth = 520, Margin = new Thickness(0, 0, 12, 6) };
+    internal TextBlock CalibrationMetricsText = new() { TextWrapping = TextWrapping.Wrap, MaxWidth = 520 };
+    internal ToggleButton CompactModeToggle = new() { Content = "Compact" };
+
+    /// <summary>
+    /// The latency monitor shows either as the overlay at the top right of the window or as the
+    /// card docked in the sidebar.
+    /// </summary>
+    internal Border GlobalLatencyMonitorOverlay = new()
+    {
+        Visibility = Visibility.Collapsed,
+        HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
+        VerticalAlignment = VerticalAlignment.Top,
+        Margin = new Thickness(12),
+        Padding = new Thickness(10),
+        Background = System.Windows.Media.Brushes.White,
+        BorderBrush = System.Windows.Media.Brushes.DodgerBlue,
+        BorderThickness = new Thickness(1),
+        Child = new TextBlock()
+    };
+    internal StackPanel LatencyMonitorDock = new();
+    internal Border LatencyMonitorCard = new() { Padding = new Thickness(6), BorderBrush = System.Windows.Media.Brushes.DodgerBlue, BorderThickness = new Thickness(1), Child = new TextBlock() };
 
     /// <summary>
     /// A WPF element can have only one parent, so every control here is added to exactly one panel;
@@ -334,9 +442,13 @@ public partial class MainWindow : Window
         var saveNamedPresetButton = new Button { Content = "Save" };
         var exportPresetButton = new Button { Content = "Export" };
         var importPresetButton = new Button { Content = "Import" };
-        var speakerLayoutButtons = new[] { "Add", "Rename", "Edit", "Delete", "Export" }
-            .Select(label => new Button { Content = label })
-            .ToArray();
+        var clearSessionButton = new Button { Content = "Clear" };
+        var latencyMonitorButton = new Button { Content = "Latency" };
+        var speakerLayoutButtons = new[]
+        {
+            AddSpeakerLayoutButton, RenameSpeakerLayoutButton, ModifySpeakerLayoutButton,
+            DeleteSpeakerLayoutButton, ExportSpeakerLayoutButton, ImportSpeakerLayoutButton
+        };
 
         var speakerCheckBoxes = new[]
         {
@@ -361,6 +473,7 @@ public partial class MainWindow : Window
         saveNamedPresetButton.Click += SaveNamedPreset_Click;
         exportPresetButton.Click += ExportPreset_Click;
         importPresetButton.Click += ImportPreset_Click;
+        DeletePresetButton.Click += DeleteNamedPreset_Click;
         foreach (var button in speakerLayoutButtons)
             button.Click += SpeakerLayoutAction_Click;
         foreach (var button in speakerTestButtons)
@@ -385,7 +498,11 @@ public partial class MainWindow : Window
         SessionScrollViewer.PreviewMouseWheel += SessionScrollViewer_PreviewMouseWheel;
         MainContentScrollViewer.PreviewMouseWheel += MainContentScrollViewer_PreviewMouseWheel;
         PresetComboBox.SelectionChanged += PresetComboBox_SelectionChanged;
+        LatencyProfileComboBox.ItemsSource = DiagRuntimeState.LatencyProfiles;
+        LatencyProfileComboBox.DisplayMemberPath = "Label";
+        LatencyProfileComboBox.SelectedValuePath = "Id";
         LatencyProfileComboBox.SelectionChanged += LatencyProfileComboBox_SelectionChanged;
+        LatencyProfileComboBox.SelectionChanged += ModeLatencyComboBox_SelectionChanged;
         CaptureDeviceComboBox.SelectionChanged += CaptureDeviceComboBox_SelectionChanged;
         OutputDeviceComboBox.SelectionChanged += OutputDeviceComboBox_SelectionChanged;
         SpeakerConfigComboBox.SelectionChanged += SpeakerConfigComboBox_SelectionChanged;
@@ -420,6 +537,20 @@ public partial class MainWindow : Window
         sliderEq4K.ValueChanged += Slider_Eq4K_ValueChanged;
         sliderEq8K.ValueChanged += Slider_Eq8K_ValueChanged;
         sliderEq16K.ValueChanged += Slider_Eq16K_ValueChanged;
+        foreach (var slider in FrontLeftSpeakerEqSliders.Concat(FrontRightSpeakerEqSliders))
+            slider.ValueChanged += PerChannelEqSlider_ValueChanged;
+        foreach (var slider in ProtectionSliders)
+            slider.ValueChanged += ProtectionSlider_ValueChanged;
+        SafetyModeToggle.Click += SafetyModeToggle_Click;
+        DcFilterToggle.Click += DcFilterToggle_Click;
+        RearBalanceRearOnlyToggle.Click += RearBalanceControl_Changed;
+        CompactModeToggle.Click += CompactModeToggle_Click;
+        latencyMonitorButton.Click += ToggleLatencyMonitor_Click;
+        clearSessionButton.Click += ClearSession_Click;
+        SessionSearchBox.TextChanged += SessionSearch_TextChanged;
+        SessionMappings.CollectionChanged += OnSessionEntriesCollectionChanged;
+        PreviewKeyDown += Window_PreviewKeyDown;
+        SizeChanged += Window_SizeChanged;
 
         // Kopfzeile
         var header = CreateRow(
@@ -430,9 +561,17 @@ public partial class MainWindow : Window
             CreateColumn(InputLevelMeter, OutputLevelMeter),
             CreateSliderRow("Master", sliderMasterVolume, MasterVolumeValueText));
         DockPanel.SetDock(header, Dock.Top);
+        // A transparent background lets the whole header take the drag and the double click.
+        header.Background = System.Windows.Media.Brushes.Transparent;
+        header.MouseLeftButtonDown += StatusHeader_LeftMouseButtonDown;
 
         // Seitenleiste: Sessions, Presets, Lautsprecher, Transport
+        var sessionSearch = new Grid();
+        sessionSearch.Children.Add(SessionSearchBox);
+        sessionSearch.Children.Add(SessionSearchPlaceholder);
+        SessionScrollViewer.Content = CreateColumn(CreateRow(sessionSearch, clearSessionButton), CreateSessionList());
         SessionExpander.Content = SessionScrollViewer;
+        LatencyMonitorDock.Children.Add(LatencyMonitorCard);
         var sidebar = CreateColumn(
             SessionExpander,
             SelectedSourceText,
@@ -440,6 +579,8 @@ public partial class MainWindow : Window
             DeviceProfileText,
             openDeviceSelectionButton,
             CreateRow(PresetComboBox, saveNamedPresetButton, exportPresetButton, importPresetButton),
+            CreateRow(PresetNameTextBox, DeletePresetButton),
+            PresetJsonPreview,
             CreateRow(speakerLayoutButtons),
             CreateRow(speakerCheckBoxes),
             SpeakerLayoutSelectionText,
@@ -447,11 +588,12 @@ public partial class MainWindow : Window
             CreateRow(speakerTestButtons),
             LatencyProfileComboBox,
             LatencyProfileDetailText,
+            LatencyMonitorDock,
             TransportProfileText,
             TransportEqModeText,
             TransportSourceFormatText,
             TransportOutputFormatText,
-            CreateRow(DetailedMonitorsToggle, PerChannelEqModeToggle));
+            CreateRow(DetailedMonitorsToggle, PerChannelEqModeToggle, CompactModeToggle, latencyMonitorButton));
         sidebar.Width = 360;
         DockPanel.SetDock(sidebar, Dock.Left);
 
@@ -463,8 +605,19 @@ public partial class MainWindow : Window
 
         // Lautsprecherpaare
         FrontPairEqControls.Children.Add(CreateRow(FrontPairEqToggle, FrontPairEqInText, FrontPairEqOutText));
+        var speakerEqBands = new[] { "31", "62", "125", "250", "500", "1K", "2K", "4K", "8K", "16K" };
+        FrontLeftEqSection.Children.Add(CreateRow(CreateLabel("FL EQ"), FrontLeftGainLabel));
+        FrontLeftEqSection.Children.Add(CreateRow(FrontLeftSpeakerEqSliders
+            .Select((slider, band) => (UIElement)CreateColumn(slider, new TextBlock { Text = speakerEqBands[band] }))
+            .ToArray()));
+        FrontRightEqSection.Children.Add(CreateRow(CreateLabel("FR EQ"), FrontRightGainLabel));
+        FrontRightEqSection.Children.Add(CreateRow(FrontRightSpeakerEqSliders
+            .Select((slider, band) => (UIElement)CreateColumn(slider, new TextBlock { Text = speakerEqBands[band] }))
+            .ToArray()));
         FrontPairCard.Content = CreateColumn(
             FrontPairEqControls,
+            FrontLeftEqSection,
+            FrontRightEqSection,
             CreateRow(
                 CreateGauge(FrontInputRadialValueText, FrontInputRadialArc),
                 CreateGauge(FrontPreMasterRadialValueText, FrontPreMasterRadialArc),
@@ -504,6 +657,7 @@ public partial class MainWindow : Window
             CreateChannelRow("RL", RearLeftLevelMeter, sliderRearLeft, RearLeftValueText),
             CreateChannelRow("RR", RearRightLevelMeter, sliderRearRight, RearRightValueText),
             CreateSliderRow("Balance", sliderRearPairBalance, RearPairBalanceValueText),
+            RearBalanceRearOnlyToggle,
             CreateSliderRow("Fade", sliderRearPairFade, RearPairFadeValueText),
             CreatePeakRow("RL", RearLeftPeakNormalizeMeter, RearLeftPeakNormalizeValueText, RearLeftClipLight),
             CreatePeakRow("RR", RearRightPeakNormalizeMeter, RearRightPeakNormalizeValueText, RearRightClipLight));
@@ -531,6 +685,7 @@ public partial class MainWindow : Window
             CreateSliderRow("Mid", sliderMidGain, MidGainValueText),
             CreateSliderRow("Side", sliderSideGain, SideGainValueText),
             CreateSliderRow("Pan", sliderStereoPan, StereoPanValueText),
+            MasterBalanceRearOnlyToggle,
             CreateMeterRow("Input", InputTargetMeter, InputTargetValueText),
             CreateMeterRow("Pre-Master", PreMasterTargetMeter, PreMasterTargetValueText),
             CreateMeterRow("Density", DensityScoreMeter, DensityScoreValueText),
@@ -564,17 +719,44 @@ public partial class MainWindow : Window
             CreateEqBand("8K", Eq8KValueText, sliderEq8K),
             CreateEqBand("16K", Eq16KValueText, sliderEq16K));
 
+        // Devices, protection and the detailed reports
+        DeviceSelectionGrid.ColumnDefinitions.Add(new ColumnDefinition());
+        DeviceSelectionGrid.ColumnDefinitions.Add(new ColumnDefinition());
+        Grid.SetColumn(OutputDeviceComboBox, 1);
+        DeviceSelectionGrid.Children.Add(CaptureDeviceComboBox);
+        DeviceSelectionGrid.Children.Add(OutputDeviceComboBox);
+        var protectionPanel = CreateColumn(
+            CreateRow(SafetyModeToggle, DcFilterToggle),
+            ProtectionStatusText,
+            CreateSliderRow("Master", sliderFinalGuardMasterProtection, ProtectionMasterValueText),
+            CreateSliderRow("FL", sliderFinalGuardFrontLeft, ProtectionFrontLeftValueText),
+            CreateSliderRow("FR", sliderFinalGuardFrontRight, ProtectionFrontRightValueText),
+            CreateSliderRow("C", sliderFinalGuardCenter, ProtectionCenterValueText),
+            CreateSliderRow("LFE", sliderFinalGuardLfe, ProtectionLfeValueText),
+            CreateSliderRow("RL", sliderFinalGuardRearLeft, ProtectionRearLeftValueText),
+            CreateSliderRow("RR", sliderFinalGuardRearRight, ProtectionRearRightValueText),
+            CreateSliderRow("SL", sliderFinalGuardSideLeft, ProtectionSideLeftValueText),
+            CreateSliderRow("SR", sliderFinalGuardSideRight, ProtectionSideRightValueText));
+        DetailedMonitorsContent.Children.Add(PreflightMetricsText);
+        DetailedMonitorsContent.Children.Add(CalibrationMetricsText);
+
         MainContentScrollViewer.Content = CreateColumn(
             SourceSendsExpander,
             SpeakerPairsExpander,
             EqualizerExpander,
-            CreateRow(CaptureDeviceComboBox, OutputDeviceComboBox, SpeakerConfigComboBox));
+            CreateRow(DeviceSelectionGrid, SpeakerConfigComboBox),
+            protectionPanel,
+            DetailedMonitorsContent);
 
         var root = new DockPanel();
         root.Children.Add(header);
         root.Children.Add(sidebar);
         root.Children.Add(MainContentScrollViewer);
-        Content = root;
+        // The latency overlay lies over the whole layout.
+        var layers = new Grid();
+        layers.Children.Add(root);
+        layers.Children.Add(GlobalLatencyMonitorOverlay);
+        Content = layers;
     }
 
     /// <summary>
@@ -591,6 +773,12 @@ public partial class MainWindow : Window
     /// </summary>
     private static Slider CreateEqSlider() =>
         new() { Height = 120, Minimum = -12, Maximum = 12, Orientation = System.Windows.Controls.Orientation.Vertical };
+
+    /// <summary>
+    /// A protection ceiling, 0..1, starting at 1 (no extra limit).
+    /// </summary>
+    private static Slider CreateProtectionSlider() =>
+        new() { Width = 160, Minimum = 0, Maximum = 1, Value = 1 };
 
     /// <summary>
     /// Fill colour and opacity only. The shape comes from UpdateRadialMeter.

@@ -17,6 +17,7 @@ using NAudio.CoreAudioApi;
 using System.IO.Pipes;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
+using static AudioMapper.PresetStore;
 
 namespace AudioMapper;
 
@@ -250,7 +251,7 @@ public partial class MainWindow
         }
     }
 
-    private void PresetComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    private void LoadSelectedNamedPreset()
     {
         // Ignored while controls are loading, and when the selection is empty or not a preset. In
         // both cases delete is disabled.
@@ -305,7 +306,7 @@ public partial class MainWindow
     private void RefreshPresetCollection(string? selectedName)
     {
         _activeNamedPresetSnapshot = null;
-        _presetCatalog = BuildPresetCollection();
+        _presetCatalog = BuildPresetCollection(_presetStorePath);
         PresetComboBox.ItemsSource = _presetCatalog;
 
         AudioMapperPreset? selectedPreset = null;

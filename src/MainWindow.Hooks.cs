@@ -44,9 +44,9 @@ public partial class MainWindow
         // Only IsChecked == true counts as enabled, so an unchecked or indeterminate toggle
         // disables the limiter and watchdog.
         var enabled = SafetyModeToggle?.IsChecked == true;
-        _runtime!.Diagnostics.SetSafetyEnabled(enabled, GetCurrentPortablePreset());
+        _runtime!.Diagnostics.SetSafetyEnabled(enabled, GetCurrentPresetSnapshot());
         UpdateSafetyButtonsState();
-        UpdateTransportDeviceInfo();
+        UpdateTransportDiagnostics();
         if (!enabled)
         {
             DetailText.Text = "Safety limiter & watchdog disabled. Use with caution; a watchdog can trigger normalization/EQ-Off on risk.";
@@ -57,6 +57,8 @@ public partial class MainWindow
     private void PerChannelEqModeToggle_Click(object sender, RoutedEventArgs e)
     {
         ApplyPerChannelEqMode(PerChannelEqModeToggle?.IsChecked == true);
+        UpdateEqModeUi();
+        SyncRuntimeControls();
     }
 
     /// <summary>
@@ -163,28 +165,11 @@ public partial class MainWindow
             MainContentScrollViewer.VerticalOffset - (steps * 0.32 * ScrollWheelLines));
     }
 
-    /// <summary>
-    /// Only the sign of Delta is used, so each wheel event is one step whatever its size. Marking
-    /// the preview event handled stops the bubbling MouseWheel, so the viewers do not also apply
-    /// their own scrolling.
-    /// </summary>
-    private void SessionScrollViewer_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
-    {
-        ScrollSessionBy(e.Delta > 0 ? -1 : 1); 
-        ScrollMainContentBy(e.Delta > 0 ? -1 : 1);
-        e.Handled = true;
-    }
-
-    private void MainContentScrollViewer_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
-    {
-        ScrollMainContentBy(e.Delta > 0 ? -1 : 1); 
-        e.Handled = true;
-    }
-
     // Toggle: detaillierte Monitore ein-/ausblenden
     private void DetailedMonitorsToggle_Click(object sender, RoutedEventArgs e)
     {
         var expand = DetailedMonitorsToggle?.IsChecked == true;
+        UpdateDiagnosticsMode();
         if (DetailedMonitorsContent != null)
             DetailedMonitorsContent.Visibility = expand ? Visibility.Visible : Visibility.Collapsed;
         if (expand)

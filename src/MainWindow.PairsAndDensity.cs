@@ -17,6 +17,7 @@ using NAudio.CoreAudioApi;
 using System.IO.Pipes;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
+using static AudioMapper.MeterScale;
 
 namespace AudioMapper;
 
@@ -60,7 +61,7 @@ public partial class MainWindow
         // Math.Max keeps the pre-master level from falling below the input level.
         var preMasterLevel = Math.Max(inputTargetLevel, Math.Clamp(stats.MasterMeter, 0, MeterMaximum));
         var inputTargetValue = Math.Clamp(ApproximateDeviceMeterFromRelative(stats.InputPeakAbs), 0, 100);
-        var preMasterValue = MeterValueFromLevel(_runtime!.Engine.MasterVolume * inputTargetLevel, MeterMaximum);
+        var preMasterValue = MeterValueFromLevel(_runtime!.Engine.MasterVolume * inputTargetLevel / MeterMaximum, MeterMaximum);
         // A ratio of pre-master to input, so it is at least 1 whenever input is above 0. Input 0
         // gives 0. Example: input 40 and master meter 60 give pre-master 60, score 1.5, and 150
         // percent before clamping to MeterMaximum.

@@ -17,6 +17,8 @@ using NAudio.CoreAudioApi;
 using System.IO.Pipes;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
+using static AudioMapper.PresetStore;
+using static AudioCapture.OutputChannelOption;
 
 namespace AudioMapper;
 
@@ -224,7 +226,7 @@ public partial class MainWindow
         {
             LoadRearBalanceForCurrentBinding();
             UpdateLoudnessCorrection();
-            UpdateTransportDeviceInfo();
+            UpdateTransportDiagnostics();
             RefreshSessionTargetsFromEngine();
             RefreshControlLabels();
         }
@@ -242,10 +244,10 @@ public partial class MainWindow
     private void LoadRearBalanceForCurrentBinding()
     {
         var outputDevice = GetCurrentOutputDevice()
-            ?? _enumerator.EnumerateDevices(DataFlow.Render, DeviceState.Active)
+            ?? enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active)
                 .FirstOrDefault(device => string.Equals(device.ID, _runtime!.Engine.CurrentOutputId, StringComparison.OrdinalIgnoreCase));
         var inputDevice = GetCurrentInputDevice()
-            ?? _enumerator.EnumerateDevices(DataFlow.Capture, DeviceState.Active)
+            ?? enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active)
                 .FirstOrDefault(device => string.Equals(device.ID, _runtime!.Engine.CurrentInputId, StringComparison.OrdinalIgnoreCase));
         if (outputDevice == null || inputDevice == null)
         {

@@ -16,6 +16,7 @@ using NAudio.CoreAudioApi;
 using System.IO.Pipes;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
+using static AudioCapture.SpeakerTargetMapper;
 
 namespace AudioMapper;
 
@@ -276,7 +277,7 @@ public partial class MainWindow
 
         try
         {
-            return _enumerator.EnumerateDevices(DataFlow.Render, DeviceState.Active)
+            return enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active)
                 .FirstOrDefault(d => string.Equals(d.ID, selectedOutput.Id, StringComparison.OrdinalIgnoreCase));
         }
         catch
@@ -301,18 +302,21 @@ public partial class MainWindow
         // With no current input device, the engine's current input id is used.
         ApplyCurrentChainState(GetCurrentInputDevice()?.ID ?? _runtime!.Engine.CurrentInputId, GetCurrentOutputDevice()?.ID, definition.Id);
         RefreshControlLabels();
+        ApplySelectedSpeakerChannels();
     }
 
     private void SpeakerActivationCheckBox_Changed(object sender, RoutedEventArgs e)
     {
         // Ignored while loading, so filling the check boxes from a preset does not rebuild the
         // chain.
-        if (_isLoadingControls || SpeakerConfigComboBox.SelectedItem is not SpeakerConfigDefinition definition)
+        if (_isLoadingControls || suppressSpeakerActivationEvents || SpeakerConfigComboBox.SelectedItem is not SpeakerConfigDefinition definition)
         {
             return;
         }
 
         var targets = GetSelectedSpeakerActivationTargets();
+        SetSpeakerActivationTargets(targets);
+        definition.ActiveSpeakers = SpeakerTargetMapper.SpeakerIdsFor(targets);
         SpeakerConfigFactory.RegisterOrUpdate(definition);
         ApplyCurrentChainState(GetCurrentInputDevice()?.ID ?? _runtime!.Engine.CurrentInputId, GetCurrentOutputDevice()?.ID, definition.Id);
         SpeakerConfigFactory.SelectLayout(definition.LayoutId);
@@ -326,6 +330,12 @@ public partial class MainWindow
             return;
         }
 
+        outputDevice = GetFreeOutputDevice();
+        ApplyOutputDeviceProfile(outputDevice);
+        ApplyDeviceVolumeFromSelection();
+        RefreshEndpointVolumeNotifications();
+        UpdateSpeakerTestButtons();
+
         var definition = GetSelectedSpeakerConfig();
         if (definition == null)
         {
@@ -335,7 +345,7 @@ public partial class MainWindow
         // Playback restarts for the new device before preset matching, which reads the current
         // device state.
         SpeakerConfigFactory.SelectLayout(definition.LayoutId);
-        RestartPlayback();
+        RestartMappingIfRunning();
         _activeNamedPresetSnapshot = null;
         _isCurrentNamedPresetModified = false;
         _hasExplicitPresetConfigurationBeforeCurrent = TryFindPresetForCurrentDeviceState(CaptureCurrentPresetFingerprintState(), out _);

@@ -42,7 +42,7 @@ public partial class MainWindow
         }
 
         ApplyDynamicMixRuntimeState(resetStats: false);
-        RestartPlayback();
+        RestartMappingIfRunning();
     }
 
     private void DcFilterToggle_Click(object sender, RoutedEventArgs e)
@@ -50,13 +50,13 @@ public partial class MainWindow
         var enabled = DcFilterToggle.IsChecked == true;
         _runtime!.Diagnostics.DcFilterEnabled = enabled;
         // Without a player, only the diagnostics flag is stored.
-        if (_outputPlayer != null)
+        if (mixedWaveProvider != null)
         {
-            _outputPlayer.DcFilterEnabled = enabled;
+            mixedWaveProvider.DcFilterEnabled = enabled;
         }
 
         UpdateProtectionPostGainStateVisuals();
-        UpdateTransportDeviceInfo();
+        UpdateTransportDiagnostics();
         UpdatePresetJsonOnly();
     }
 

@@ -15,6 +15,7 @@ using NAudio.CoreAudioApi;
 using System.IO.Pipes;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
+using static AudioMapper.PresetStore;
 
 namespace AudioMapper;
 
@@ -53,7 +54,7 @@ public partial class MainWindow
         LoadControlsFromPreset(preset);
         _hasNamedPresetBeforeCurrent = HasExplicitBindingsForDevicePair();
         RefreshPresetCollection(presetName);
-        SavePersistedSettings();
+        SaveSettings();
         UpdateLoudnessCorrection();
         ResetSlidersStatusToNeutral();
         StatusText.Text = $"Preset '{presetName}' saved";
@@ -129,7 +130,7 @@ public partial class MainWindow
         SavePresetToFile(_presetStorePath, preset.Name, preset);
         LoadControlsFromPreset(preset);
         RefreshPresetCollection(preset.Name);
-        SavePersistedSettings();
+        SaveSettings();
         _hasNamedPresetBeforeCurrent = HasExplicitBindingsForDevicePair();
         // The equalizer panel is cleared only after the imported preset has been loaded.
         ClearEqualizerPanelOnPresetImport();

@@ -276,13 +276,16 @@ namespace AudioMapper
             // Eight values, one per speaker channel, matching the eight-slot arrays.
             SetChannelLevels(1f, 1f, 0.8f, 0.5f, 0.7f, 0.7f, 0.6f, 0.6f);
             ApplyDefaultRoutes();
+            // Set while no output device is chosen, so the default is not written to the endpoint.
+            sliderMasterVolume.Value = 100;
             LoadRenderDevices();
+            InitializeSpeakerLayoutControls();
             ApplyDefaultPairSettings();
             ApplyActiveSpeakerSelection(BuildDefaultActiveSpeakerMap(2), refreshMeters: false);
-            sliderMasterVolume.Value = 100;
             SetEqBands(new double[10]);
             SelectLatencyProfile("stable");
             LoadCustomPresets();
+            ReloadSessionMappings(checkByProcessName: true);
 
             // Settings load after all defaults are applied, so restored values override them.
             // Without a saved session the UI is synced from the defaults and the first preset is
