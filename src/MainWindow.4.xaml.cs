@@ -30,6 +30,12 @@ namespace AudioMapper
             // panel therefore stops both groups from updating and from fading.
             bool showDetailedMonitors = AreDetailedMonitorsEnabled && AreSpeakerMetersVisible;
 
+            // The two reports follow the running chain while their panel is shown.
+            if (DetailedMonitorsContent.Visibility == Visibility.Visible)
+            {
+                RefreshStatus();
+            }
+
             // Live path. It reads the provider directly, decays the provider's meter state, and
             // returns, so the fade block below never runs in the same tick.
             if (mixedWaveProvider != null)
@@ -55,6 +61,9 @@ namespace AudioMapper
 
                 if (showDetailedMonitors)
                 {
+                    // The pair monitors draw first: on the displays both write, the readings below
+                    // win, on the same scale the fade path formats.
+                    UpdateSpeakerPairMonitors(mixedWaveProvider.GetLiveStats());
                     // Each reading here feeds several displays: a bar, a card bar, a value text
                     // and the radial dials. A new display should take its value from the same
                     // property so that they all agree.
@@ -242,7 +251,6 @@ namespace AudioMapper
                     SetClipLight(RearRightClipLight, mixedWaveProvider.OutputCompressorReduction[5]);
                     SetClipLight(SideLeftClipLight, mixedWaveProvider.OutputCompressorReduction[6]);
                     SetClipLight(SideRightClipLight, mixedWaveProvider.OutputCompressorReduction[7]);
-                    UpdateSpeakerPairMonitors(mixedWaveProvider.GetLiveStats());
                 }
 
                 // This runs only after every display has read this tick's values, so no display

@@ -458,7 +458,11 @@ namespace AudioMapper
             ApplyDeviceVolumeToSelection();
             _runtime!.Engine.MasterVolume = sliderMasterVolume.Value / 100.0;
             UpdateSliderReadouts();
-            MarkPresetCustom();
+            // A value read from the endpoint is no edit of the mapping, so the preset stays selected.
+            if (!suppressEndpointVolumeSync)
+            {
+                MarkPresetCustom();
+            }
         }
 
         /// <summary>

@@ -593,7 +593,9 @@ public partial class MainWindow : Window
             TransportEqModeText,
             TransportSourceFormatText,
             TransportOutputFormatText,
-            CreateRow(DetailedMonitorsToggle, PerChannelEqModeToggle, CompactModeToggle, latencyMonitorButton));
+            // The two mode toggles show only ON/OFF, so each has its label beside it.
+            CreateRow(CreateLabel("Detailed"), DetailedMonitorsToggle, CreateLabel("Per-ch. EQ"), PerChannelEqModeToggle),
+            CreateRow(CompactModeToggle, latencyMonitorButton));
         sidebar.Width = 360;
         DockPanel.SetDock(sidebar, Dock.Left);
 

@@ -59,6 +59,7 @@ public partial class MainWindow
         ApplyPerChannelEqMode(PerChannelEqModeToggle?.IsChecked == true);
         UpdateEqModeUi();
         SyncRuntimeControls();
+        UpdateTransportDiagnostics();
     }
 
     /// <summary>

@@ -118,11 +118,19 @@ public partial class MainWindow : Window
 
         suppressWalkthroughAutoOpen = settings.SuppressWalkthroughAutoOpen;
         SpeakerConfigDefs.LoadUserDefinitions(settings.UserSpeakerConfigs);
+        var preselectedSource = sourceDevice;
+        var preselectedOutput = outputDevice;
         sourceDevice = sourceDevices.FirstOrDefault(option =>
             string.Equals(option.Device.ID, settings.SourceDeviceId, StringComparison.OrdinalIgnoreCase) &&
             option.UseLoopback == settings.SourceUseLoopback) ?? sourceDevice;
         outputDevice = renderDevices.FirstOrDefault(device =>
             string.Equals(device.ID, settings.OutputDeviceId, StringComparison.OrdinalIgnoreCase)) ?? outputDevice;
+        // A chain reload resets the rear balance, so the sessions of the saved devices are listed
+        // before the saved values go in.
+        if (sourceDevice != preselectedSource || outputDevice != preselectedOutput)
+        {
+            ReloadSessionMappings(checkByProcessName: true);
+        }
 
         if (settings.Preset != null)
         {
@@ -281,6 +289,13 @@ public partial class MainWindow : Window
         }
 
         CleanupAudio();
+        if (sourceDevice == null || outputDevice == null)
+        {
+            // Start returns silently without both devices, so the run ends here as Stop ends it.
+            StopMapping_Click(this, new RoutedEventArgs());
+            return;
+        }
+
         StartMapping_Click(this, new RoutedEventArgs());
     }
 
@@ -560,9 +575,10 @@ public partial class MainWindow : Window
         RefreshEndpointVolumeNotifications();
         RefreshSelectableDeviceCombos();
         UpdateSpeakerTestButtons();
-        ReloadSessionMappings(checkByProcessName: true);
+        // Reloading the chain resets the rear balance, so devices confirmed unchanged keep the chain.
         if (devicesChanged)
         {
+            ReloadSessionMappings(checkByProcessName: true);
             SelectMatchingNamedPreset();
         }
 

@@ -59,6 +59,7 @@ public partial class MainWindow
             customPresets[preset.Tag] = new PresetFile { Name = preset.Name, Settings = preset };
         }
 
+        PresetComboBox.DisplayMemberPath = nameof(AudioMapperPreset.Name);
         PresetComboBox.ItemsSource = _presetCatalog;
     }
 

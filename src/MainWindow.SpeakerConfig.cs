@@ -78,7 +78,7 @@ public partial class MainWindow
     {
         var nameBox = new TextBox { Text = definition.Label, Width = 280 };
         var layoutBox = new TextBox { Text = definition.LayoutId, Width = 280 };
-        var activeTargets = SpeakerConfigFactory.GetLayoutSpeakers(definition.LayoutId);
+        var activeTargets = definition.GetOutChannels();
         var activeButton = new Button
         {
             Content = "Select Speakers...",
@@ -296,6 +296,7 @@ public partial class MainWindow
         // The layout is selected in the factory before the device combos refresh and before the
         // chain is rebuilt for the new definition.
         SpeakerConfigFactory.SelectLayout(definition.LayoutId);
+        ApplyOutputSpeakerConfigOption(definition.Id);
         RefreshSelectableDeviceCombos();
         SetSpeakerActivationTargets(definition.GetOutChannels());
         UpdateSpeakerLayoutSummary(definition.Id, GetCurrentOutputDevice());
@@ -335,6 +336,8 @@ public partial class MainWindow
         ApplyDeviceVolumeFromSelection();
         RefreshEndpointVolumeNotifications();
         UpdateSpeakerTestButtons();
+        // The engine loads the chain with the new output, as on any device change.
+        ReloadSessionMappings(checkByProcessName: true);
 
         var definition = GetSelectedSpeakerConfig();
         if (definition == null)

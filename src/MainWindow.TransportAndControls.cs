@@ -31,6 +31,7 @@ public partial class MainWindow
     private void ModeLatencyComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         UpdateLatencyProfileDetail();
+        UpdateTransportDiagnostics();
     }
 
     private void LatencyProfileComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
