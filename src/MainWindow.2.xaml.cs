@@ -328,7 +328,7 @@ public partial class MainWindow : Window
         }
 
         SyncRouteButtonsFromState();
-        UpdateUiFromState();
+        SetLevelSliders(channelLevels);
         SetStatus("Preset Loaded", $"Applied {((AudioMapperPreset)PresetComboBox.SelectedItem).Name}.");
         SyncRuntimeControls();
     }

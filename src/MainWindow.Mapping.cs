@@ -148,14 +148,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void UpdateUiFromState()
     {
-        sliderFrontLeft.Value = channelLevels[0];
-        sliderFrontRight.Value = channelLevels[1];
-        sliderCenter.Value = channelLevels[2];
-        sliderLFE.Value = channelLevels[3];
-        sliderRearLeft.Value = channelLevels[4];
-        sliderRearRight.Value = channelLevels[5];
-        sliderSideLeft.Value = channelLevels[6];
-        sliderSideRight.Value = channelLevels[7];
+        SetLevelSliders(channelLevels);
         SyncRouteButtonsFromState();
         SelectedSourceText.Text = sourceDevice?.DisplayName ?? "No source selected";
         ApplyOutputDeviceProfile(outputDevice);
@@ -163,6 +156,21 @@ public partial class MainWindow : Window
         UpdateEqModeUi();
         UpdateDiagnosticsMode();
         SyncRuntimeControls();
+    }
+
+    /// <summary>
+    /// Sets the eight level sliders in channel order; each slider's handler writes its level back.
+    /// </summary>
+    private void SetLevelSliders(float[] levels)
+    {
+        sliderFrontLeft.Value = levels[0];
+        sliderFrontRight.Value = levels[1];
+        sliderCenter.Value = levels[2];
+        sliderLFE.Value = levels[3];
+        sliderRearLeft.Value = levels[4];
+        sliderRearRight.Value = levels[5];
+        sliderSideLeft.Value = levels[6];
+        sliderSideRight.Value = levels[7];
     }
 
     /// <summary>

@@ -149,14 +149,7 @@ public partial class MainWindow
             ApplyActiveSpeakerSelection((bool[])preset.ActiveSpeakers.Clone(), true);
 
             // Sliders stop at their range, so the arrays take the exact values afterwards.
-            sliderFrontLeft.Value = preset.ChannelLevels[0];
-            sliderFrontRight.Value = preset.ChannelLevels[1];
-            sliderCenter.Value = preset.ChannelLevels[2];
-            sliderLFE.Value = preset.ChannelLevels[3];
-            sliderRearLeft.Value = preset.ChannelLevels[4];
-            sliderRearRight.Value = preset.ChannelLevels[5];
-            sliderSideLeft.Value = preset.ChannelLevels[6];
-            sliderSideRight.Value = preset.ChannelLevels[7];
+            SetLevelSliders(preset.ChannelLevels);
             Array.Copy(preset.ChannelLevels, channelLevels, channelLevels.Length);
 
             ClearRoutes();
