@@ -395,6 +395,7 @@ public partial class MainWindow : Window
             mixedWaveProvider.MidGain = (float)sliderMidGain.Value;
             mixedWaveProvider.SideGain = (float)sliderSideGain.Value;
             mixedWaveProvider.StereoPan = (float)sliderStereoPan.Value;
+            mixedWaveProvider.ActiveSpeakers = activeSpeakers;
             mixedWaveProvider.DcFilterEnabled = _runtime!.Diagnostics.DcFilterEnabled;
             ApplyProtectionGainsToMixer();
             ApplyDynamicMixRuntimeState(resetStats: false);

@@ -21,6 +21,8 @@ public sealed class MixedWaveProvider : ISampleProvider
     // The output compressor starts at 80 % of a channel's ceiling, at 4:1, before the hard limit.
     private const float CompressorKnee = 0.8f;
     private const float CompressorRatio = 4f;
+    // A decaying meter reading below this shows nothing on any display and is taken as 0.
+    private const float MeterFloor = 1e-4f;
 
     private readonly ISampleProvider source;
     private readonly float[] channelLevels;
@@ -118,6 +120,11 @@ public sealed class MixedWaveProvider : ISampleProvider
     public float SidePairFade { get; set; } = 1;
     public float MidGain { get; set; } = 1;
     public float SideGain { get; set; } = 1;
+    /// <summary>
+    /// The speakers that play, by channel. The caller's array is read on every read, like the
+    /// levels; an inactive speaker gets nothing from the mix.
+    /// </summary>
+    public bool[] ActiveSpeakers { get; set; } = [true, true, true, true, true, true, true, true];
     /// <summary>
     /// -1 keeps only the left input, 1 only the right.
     /// </summary>
@@ -274,30 +281,31 @@ public sealed class MixedWaveProvider : ISampleProvider
     }
 
     /// <summary>
-    /// Multiplies every meter reading by factor, so the displays fall between signal peaks.
+    /// Multiplies every meter reading by factor, so the displays fall between signal peaks. A
+    /// reading that falls below MeterFloor goes to 0, as the product alone stops short of it.
     /// </summary>
     public void DecayMeterState(float factor)
     {
-        LastOutputPeak *= factor;
-        InputNormalizationActivity *= factor;
-        PreMasterNormalizationActivity *= factor;
-        DensityScore *= factor;
-        DensityReduction *= factor;
-        LowBandDensityReduction *= factor;
-        MidBandDensityReduction *= factor;
-        HighBandDensityReduction *= factor;
-        MaxOutputCompressorReduction *= factor;
-        inputPeak *= factor;
+        LastOutputPeak = Decay(LastOutputPeak, factor);
+        InputNormalizationActivity = Decay(InputNormalizationActivity, factor);
+        PreMasterNormalizationActivity = Decay(PreMasterNormalizationActivity, factor);
+        DensityScore = Decay(DensityScore, factor);
+        DensityReduction = Decay(DensityReduction, factor);
+        LowBandDensityReduction = Decay(LowBandDensityReduction, factor);
+        MidBandDensityReduction = Decay(MidBandDensityReduction, factor);
+        HighBandDensityReduction = Decay(HighBandDensityReduction, factor);
+        MaxOutputCompressorReduction = Decay(MaxOutputCompressorReduction, factor);
+        inputPeak = Decay(inputPeak, factor);
         for (var ch = 0; ch < MaxChannels; ch++)
         {
-            ChannelPeaks[ch] *= factor;
-            OutputCompressorReduction[ch] *= factor;
-            ChannelPeakNormalizationActivity[ch] *= factor;
-            preProtectionPeaks[ch] *= factor;
+            ChannelPeaks[ch] = Decay(ChannelPeaks[ch], factor);
+            OutputCompressorReduction[ch] = Decay(OutputCompressorReduction[ch], factor);
+            ChannelPeakNormalizationActivity[ch] = Decay(ChannelPeakNormalizationActivity[ch], factor);
+            preProtectionPeaks[ch] = Decay(preProtectionPeaks[ch], factor);
         }
         for (var pair = 0; pair < PairCount; pair++)
         {
-            PairNormalizerReduction[pair] *= factor;
+            PairNormalizerReduction[pair] = Decay(PairNormalizerReduction[pair], factor);
         }
     }
 
@@ -359,8 +367,8 @@ public sealed class MixedWaveProvider : ISampleProvider
     }
 
     /// <summary>
-    /// Mix stage: mid/side gain and pan on the input, then each output channel sums its routed
-    /// inputs, times its level and its pair's balance and fade.
+    /// Mix stage: mid/side gain and pan on the input, then each active output channel sums its
+    /// routed inputs, times its level and its pair's balance and fade.
     /// </summary>
     private void Mix(float[] buffer, int offset, int frames)
     {
@@ -374,6 +382,7 @@ public sealed class MixedWaveProvider : ISampleProvider
         var leftPan = pan > 0 ? 1f - pan : 1f;
         var rightPan = pan < 0 ? 1f + pan : 1f;
         var inputs = Math.Min(2, routeMatrix.GetLength(0));
+        var activeSpeakers = ActiveSpeakers;
 
         for (var frame = 0; frame < frames; frame++)
         {
@@ -388,7 +397,7 @@ public sealed class MixedWaveProvider : ISampleProvider
             for (var ch = 0; ch < outputChannels; ch++)
             {
                 var sum = 0f;
-                if (ch < mixedChannels)
+                if (ch < mixedChannels && activeSpeakers[ch])
                 {
                     for (var input = 0; input < inputs; input++)
                     {
@@ -450,7 +459,7 @@ public sealed class MixedWaveProvider : ISampleProvider
                 bandPowers[band] += fastRelease * (framePowers[band] - bandPowers[band]);
                 var rms = MathF.Sqrt(bandPowers[band]);
                 var target = rms > DensityThreshold ? MathF.Pow(DensityThreshold / rms, 1f - (1f / DensityRatio)) : 1f;
-                bandGains[band] += (target - bandGains[band]) * (target < bandGains[band] ? slowAttack : slowRelease);
+                bandGains[band] = Settle(bandGains[band], target, slowAttack, slowRelease);
                 bandReductions[band] = Math.Max(bandReductions[band], 1f - bandGains[band]);
             }
 
@@ -616,10 +625,23 @@ public sealed class MixedWaveProvider : ISampleProvider
     /// Moves a normaliser's gain toward the gain that brings level down to ceiling, quickly when
     /// it must fall and slowly when it recovers.
     /// </summary>
-    private static float Follow(float gain, float level, float ceiling, float attack, float release)
+    private static float Follow(float gain, float level, float ceiling, float attack, float release) =>
+        Settle(gain, level > ceiling ? ceiling / level : 1f, attack, release);
+
+    /// <summary>
+    /// One smoothing step of a gain toward its target. Once the step falls below float resolution
+    /// (near 1, within about 1e-3 of the target) the gain no longer moves, so it takes the target.
+    /// </summary>
+    private static float Settle(float gain, float target, float attack, float release)
     {
-        var target = level > ceiling ? ceiling / level : 1f;
-        return gain + ((target - gain) * (target < gain ? attack : release));
+        var next = gain + ((target - gain) * (target < gain ? attack : release));
+        return next == gain ? target : next;
+    }
+
+    private static float Decay(float reading, float factor)
+    {
+        reading *= factor;
+        return reading < MeterFloor ? 0f : reading;
     }
 
     private static float Coefficient(int sampleRate, float milliseconds) =>

@@ -129,6 +129,23 @@ public class MixerTests
     }
 
     [Fact]
+    public void ASpeakerMadeInactiveBetweenReadsGoesSilentAndTheOthersKeepTheirLevel()
+    {
+        var chain = new Chain(WaveFormat.CreateIeeeFloatWaveFormat(SourceRate, 2));
+        var activeSpeakers = new[] { true, true, false, false, false, false, false, false };
+        chain.Mixer.ActiveSpeakers = activeSpeakers;
+        chain.Routes[0, 0] = chain.Routes[0, 1] = true;
+        chain.Levels[0] = chain.Levels[1] = 1f;
+        chain.Play(n => (Sine(n, 1000, 0.25), 0), 0.2);
+
+        activeSpeakers[1] = false;
+        var after = chain.Play(n => (Sine(n, 1000, 0.25), 0), 0.2);
+
+        Assert.InRange(Amplitude(Tail(after[0]), chain.Rate, 1000), 0.24, 0.26);
+        Assert.True(after[1].Max(Math.Abs) < 1e-3);
+    }
+
+    [Fact]
     public void EqBandBoostRaisesThatBandAndNotADistantOne()
     {
         var chain = new Chain(WaveFormat.CreateIeeeFloatWaveFormat(SourceRate, 2));
@@ -218,6 +235,31 @@ public class MixerTests
         mixer.DecayMeterState(0.5f);
         Assert.Equal(peak * 0.5f, mixer.LastOutputPeak);
         Assert.Equal(peak * 0.5f, mixer.ChannelPeaks[0]);
+    }
+
+    [Fact]
+    public void RiskAndReductionReadingsReturnToZeroAfterAnOverload()
+    {
+        var chain = new Chain(WaveFormat.CreateIeeeFloatWaveFormat(SourceRate, 2));
+        chain.Routes[0, 0] = chain.Routes[1, 1] = true;
+        chain.Levels[0] = chain.Levels[1] = 1f;
+        var mixer = chain.Mixer;
+        chain.Play(n => (Sine(n, 200, 3), Sine(n, 200, 3)), 1);
+        Assert.True(mixer.GetLiveStats().FrontLeftPeakRisk > 0.5);
+
+        // 10 s of quiet signal, decayed as the level timer does every 100 ms.
+        for (var tick = 0; tick < 100; tick++)
+        {
+            chain.Play(n => (Sine(n, 200, 0.2), Sine(n, 200, 0.2)), 0.1);
+            mixer.DecayMeterState(0.78f);
+        }
+
+        var stats = mixer.GetLiveStats();
+        Assert.Equal(0, stats.FrontLeftPeakRisk);
+        Assert.Equal(0, stats.FrontRightPeakRisk);
+        Assert.Equal(0, mixer.InputNormalizationActivity);
+        Assert.Equal(0, mixer.DensityReduction);
+        Assert.Equal(0, mixer.MaxOutputCompressorReduction);
     }
 
     [Fact]
