@@ -101,6 +101,7 @@ public partial class MainWindow : Window
         TransportSourceFormatText.Text = sourceFormat;
         TransportOutputFormatText.Text = outputFormat;
         UpdateDspChainText();
+        InvalidateLatencyMonitorLayout();
     }
 
     private int GetSelectedOutputChannels()
@@ -531,6 +532,7 @@ public partial class MainWindow : Window
     {
         var walkthroughWindow = new WalkthroughWindow
         {
+            DontShowAgainCheckBox = { IsChecked = suppressWalkthroughAutoOpen },
             Owner = this
         };
 

@@ -521,6 +521,7 @@ public partial class MainWindow : Window
 
     private void TransportDiagnosticTimer_Tick(object? sender, EventArgs e)
     {
+        InvalidateLatencyMonitorLayout();
         if (sourceCapture == null || sourceDevice == null || outputDevice == null || diagnosticHintShown)
         {
             return;

@@ -88,6 +88,7 @@ public partial class MainWindow : Window
     internal ToggleButton DetailedMonitorsToggle = new() { Content = "Detailed monitors" };
     internal ToggleButton PerChannelEqModeToggle = new() { Content = "Per-channel EQ" };
     internal ScrollViewer MainContentScrollViewer = new() { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+    internal ScrollViewer SidebarScrollViewer = new() { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
 
     internal Expander SourceSendsExpander = new() { Header = "Source sends" };
     internal ToggleButton RouteLtoFL = new() { Content = "L → FL" };
@@ -123,46 +124,47 @@ public partial class MainWindow : Window
     internal Slider sliderStereoPan = CreateSlider(-1, 1);
 
     /// <summary>
-    /// All meters come from CreateMeter and run from 0 to 100, so callers scale 0..1 levels by 100.
+    /// The reduction and activity meters come from CreateReductionMeter and take the mixer's 0..1
+    /// readings as they are; the level meters come from CreateMeter and run from 0 to 100.
     /// </summary>
-    internal ProgressBar InputTargetMeter = CreateMeter();
+    internal ProgressBar InputTargetMeter = CreateReductionMeter();
     internal TextBlock InputTargetValueText = new();
-    internal ProgressBar PreMasterTargetMeter = CreateMeter();
+    internal ProgressBar PreMasterTargetMeter = CreateReductionMeter();
     internal TextBlock PreMasterTargetValueText = new();
-    internal ProgressBar DensityScoreMeter = CreateMeter();
+    internal ProgressBar DensityScoreMeter = CreateReductionMeter();
     internal TextBlock DensityScoreValueText = new();
-    internal ProgressBar DensityReductionMeter = CreateMeter();
+    internal ProgressBar DensityReductionMeter = CreateReductionMeter();
     internal TextBlock DensityReductionValueText = new();
-    internal ProgressBar LowBandDensityMeter = CreateMeter();
-    internal ProgressBar MidBandDensityMeter = CreateMeter();
-    internal ProgressBar HighBandDensityMeter = CreateMeter();
+    internal ProgressBar LowBandDensityMeter = CreateReductionMeter();
+    internal ProgressBar MidBandDensityMeter = CreateReductionMeter();
+    internal ProgressBar HighBandDensityMeter = CreateReductionMeter();
 
-    internal ProgressBar FrontPairNormalizerMeter = CreateMeter();
+    internal ProgressBar FrontPairNormalizerMeter = CreateReductionMeter();
     internal TextBlock FrontPairNormalizerValueText = new();
-    internal ProgressBar CenterLfePairNormalizerMeter = CreateMeter();
+    internal ProgressBar CenterLfePairNormalizerMeter = CreateReductionMeter();
     internal TextBlock CenterLfePairNormalizerValueText = new();
-    internal ProgressBar RearPairNormalizerMeter = CreateMeter();
+    internal ProgressBar RearPairNormalizerMeter = CreateReductionMeter();
     internal TextBlock RearPairNormalizerValueText = new();
-    internal ProgressBar SidePairNormalizerMeter = CreateMeter();
+    internal ProgressBar SidePairNormalizerMeter = CreateReductionMeter();
     internal TextBlock SidePairNormalizerValueText = new();
 
-    internal ProgressBar FinalProtectionMeter = CreateMeter();
+    internal ProgressBar FinalProtectionMeter = CreateReductionMeter();
     internal TextBlock FinalProtectionValueText = new();
-    internal ProgressBar FinalGuardFrontLeftMeter = CreateMeter();
+    internal ProgressBar FinalGuardFrontLeftMeter = CreateReductionMeter();
     internal TextBlock FinalGuardFrontLeftValueText = new();
-    internal ProgressBar FinalGuardFrontRightMeter = CreateMeter();
+    internal ProgressBar FinalGuardFrontRightMeter = CreateReductionMeter();
     internal TextBlock FinalGuardFrontRightValueText = new();
-    internal ProgressBar FinalGuardCenterMeter = CreateMeter();
+    internal ProgressBar FinalGuardCenterMeter = CreateReductionMeter();
     internal TextBlock FinalGuardCenterValueText = new();
-    internal ProgressBar FinalGuardLfeMeter = CreateMeter();
+    internal ProgressBar FinalGuardLfeMeter = CreateReductionMeter();
     internal TextBlock FinalGuardLfeValueText = new();
-    internal ProgressBar FinalGuardRearLeftMeter = CreateMeter();
+    internal ProgressBar FinalGuardRearLeftMeter = CreateReductionMeter();
     internal TextBlock FinalGuardRearLeftValueText = new();
-    internal ProgressBar FinalGuardRearRightMeter = CreateMeter();
+    internal ProgressBar FinalGuardRearRightMeter = CreateReductionMeter();
     internal TextBlock FinalGuardRearRightValueText = new();
-    internal ProgressBar FinalGuardSideLeftMeter = CreateMeter();
+    internal ProgressBar FinalGuardSideLeftMeter = CreateReductionMeter();
     internal TextBlock FinalGuardSideLeftValueText = new();
-    internal ProgressBar FinalGuardSideRightMeter = CreateMeter();
+    internal ProgressBar FinalGuardSideRightMeter = CreateReductionMeter();
     internal TextBlock FinalGuardSideRightValueText = new();
 
     /// <summary>
@@ -199,19 +201,19 @@ public partial class MainWindow : Window
     internal Slider sliderFrontPairBalance = CreateSlider(-1, 1);
     internal TextBlock FrontPairFadeValueText = new();
     internal Slider sliderFrontPairFade = CreateSlider(0, 2);
-    internal ProgressBar InputTargetCardMeter = CreateMeter();
+    internal ProgressBar InputTargetCardMeter = CreateReductionMeter();
     internal TextBlock InputTargetCardValueText = new();
-    internal ProgressBar PreMasterCardMeter = CreateMeter();
+    internal ProgressBar PreMasterCardMeter = CreateReductionMeter();
     internal TextBlock PreMasterCardValueText = new();
-    internal ProgressBar DensityCardMeter = CreateMeter();
+    internal ProgressBar DensityCardMeter = CreateReductionMeter();
     internal TextBlock DensityCardValueText = new();
-    internal ProgressBar LowBandCardMeter = CreateMeter();
-    internal ProgressBar MidBandCardMeter = CreateMeter();
-    internal ProgressBar HighBandCardMeter = CreateMeter();
-    internal ProgressBar FrontLeftPeakNormalizeMeter = CreateMeter();
+    internal ProgressBar LowBandCardMeter = CreateReductionMeter();
+    internal ProgressBar MidBandCardMeter = CreateReductionMeter();
+    internal ProgressBar HighBandCardMeter = CreateReductionMeter();
+    internal ProgressBar FrontLeftPeakNormalizeMeter = CreateReductionMeter();
     internal TextBlock FrontLeftPeakNormalizeValueText = new();
     internal Ellipse FrontLeftClipLight = CreateClipLight();
-    internal ProgressBar FrontRightPeakNormalizeMeter = CreateMeter();
+    internal ProgressBar FrontRightPeakNormalizeMeter = CreateReductionMeter();
     internal TextBlock FrontRightPeakNormalizeValueText = new();
     internal Ellipse FrontRightClipLight = CreateClipLight();
 
@@ -239,10 +241,10 @@ public partial class MainWindow : Window
     internal Slider sliderCenterLfeBalance = CreateSlider(-1, 1);
     internal TextBlock CenterLfeFadeValueText = new();
     internal Slider sliderCenterLfeFade = CreateSlider(0, 2);
-    internal ProgressBar CenterPeakNormalizeMeter = CreateMeter();
+    internal ProgressBar CenterPeakNormalizeMeter = CreateReductionMeter();
     internal TextBlock CenterPeakNormalizeValueText = new();
     internal Ellipse CenterClipLight = CreateClipLight();
-    internal ProgressBar LfePeakNormalizeMeter = CreateMeter();
+    internal ProgressBar LfePeakNormalizeMeter = CreateReductionMeter();
     internal TextBlock LfePeakNormalizeValueText = new();
     internal Ellipse LfeClipLight = CreateClipLight();
 
@@ -270,10 +272,10 @@ public partial class MainWindow : Window
     internal Slider sliderRearPairBalance = CreateSlider(-1, 1);
     internal TextBlock RearPairFadeValueText = new();
     internal Slider sliderRearPairFade = CreateSlider(0, 2);
-    internal ProgressBar RearLeftPeakNormalizeMeter = CreateMeter();
+    internal ProgressBar RearLeftPeakNormalizeMeter = CreateReductionMeter();
     internal TextBlock RearLeftPeakNormalizeValueText = new();
     internal Ellipse RearLeftClipLight = CreateClipLight();
-    internal ProgressBar RearRightPeakNormalizeMeter = CreateMeter();
+    internal ProgressBar RearRightPeakNormalizeMeter = CreateReductionMeter();
     internal TextBlock RearRightPeakNormalizeValueText = new();
     internal Ellipse RearRightClipLight = CreateClipLight();
 
@@ -301,10 +303,10 @@ public partial class MainWindow : Window
     internal Slider sliderSidePairBalance = CreateSlider(-1, 1);
     internal TextBlock SidePairFadeValueText = new();
     internal Slider sliderSidePairFade = CreateSlider(0, 2);
-    internal ProgressBar SideLeftPeakNormalizeMeter = CreateMeter();
+    internal ProgressBar SideLeftPeakNormalizeMeter = CreateReductionMeter();
     internal TextBlock SideLeftPeakNormalizeValueText = new();
     internal Ellipse SideLeftClipLight = CreateClipLight();
-    internal ProgressBar SideRightPeakNormalizeMeter = CreateMeter();
+    internal ProgressBar SideRightPeakNormalizeMeter = CreateReductionMeter();
     internal TextBlock SideRightPeakNormalizeValueText = new();
     internal Ellipse SideRightClipLight = CreateClipLight();
 
@@ -597,7 +599,8 @@ public partial class MainWindow : Window
             CreateRow(CreateLabel("Detailed"), DetailedMonitorsToggle, CreateLabel("Per-ch. EQ"), PerChannelEqModeToggle),
             CreateRow(CompactModeToggle, latencyMonitorButton));
         sidebar.Width = 360;
-        DockPanel.SetDock(sidebar, Dock.Left);
+        SidebarScrollViewer.Content = sidebar;
+        DockPanel.SetDock(SidebarScrollViewer, Dock.Left);
 
         // Quell-Sends
         var routeGrid = new UniformGrid { Columns = 8 };
@@ -752,7 +755,7 @@ public partial class MainWindow : Window
 
         var root = new DockPanel();
         root.Children.Add(header);
-        root.Children.Add(sidebar);
+        root.Children.Add(SidebarScrollViewer);
         root.Children.Add(MainContentScrollViewer);
         // The latency overlay lies over the whole layout.
         var layers = new Grid();
@@ -766,6 +769,12 @@ public partial class MainWindow : Window
     /// </summary>
     private static ProgressBar CreateMeter() =>
         new() { Width = 140, Height = 8, Maximum = 100, Margin = new Thickness(0, 2, 6, 2) };
+
+    /// <summary>
+    /// A gain reduction or activity, 0..1 as the mixer gives it.
+    /// </summary>
+    private static ProgressBar CreateReductionMeter() =>
+        new() { Width = 140, Height = 8, Maximum = 1, Margin = new Thickness(0, 2, 6, 2) };
 
     private static Slider CreateSlider(double minimum, double maximum) =>
         new() { Width = 160, Minimum = minimum, Maximum = maximum };

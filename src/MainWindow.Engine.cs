@@ -126,7 +126,7 @@ public partial class MainWindow
             using var process = Process.GetProcessById((int)processId);
             return process.ProcessName;
         }
-        catch (ArgumentException)
+        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException)
         {
             return null;
         }
@@ -180,20 +180,20 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Density score and reduction are percents, the band losses too. The bars and the density
-    /// gauges of all four pair cards show them.
+    /// Density score and reduction are percents, the band losses too. The bars, on the 0..1 scale of
+    /// the reduction meters, and the density gauges of all four pair cards show them.
     /// </summary>
     private void UpdateDensityMeter(double densityScore, double densityReduction, double lowLoss, double midLoss, double highLoss)
     {
-        DensityScoreMeter.Value = densityScore;
-        DensityReductionMeter.Value = densityReduction;
-        LowBandDensityMeter.Value = lowLoss;
-        MidBandDensityMeter.Value = midLoss;
-        HighBandDensityMeter.Value = highLoss;
-        DensityCardMeter.Value = densityReduction;
-        LowBandCardMeter.Value = lowLoss;
-        MidBandCardMeter.Value = midLoss;
-        HighBandCardMeter.Value = highLoss;
+        DensityScoreMeter.Value = densityScore / 100;
+        DensityReductionMeter.Value = densityReduction / 100;
+        LowBandDensityMeter.Value = lowLoss / 100;
+        MidBandDensityMeter.Value = midLoss / 100;
+        HighBandDensityMeter.Value = highLoss / 100;
+        DensityCardMeter.Value = densityReduction / 100;
+        LowBandCardMeter.Value = lowLoss / 100;
+        MidBandCardMeter.Value = midLoss / 100;
+        HighBandCardMeter.Value = highLoss / 100;
         DensityScoreValueText.Text = $"{densityScore:0}%";
         DensityReductionValueText.Text = $"{densityReduction:0}%";
         DensityCardValueText.Text = $"{densityReduction:0}%";
@@ -316,14 +316,18 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Writes a loudness contour into the ten EQ sliders; a band the contour lacks goes to 0 dB.
+    /// Writes a loudness contour into the ten EQ sliders; a band the contour lacks keeps its value.
     /// </summary>
     private void HandleContourImportIntoUi(IReadOnlyDictionary<int, double> bands)
     {
-        var gains = new double[BiquadFilter.NumBands];
-        for (var band = 0; band < gains.Length; band++)
+        var gains = new[]
         {
-            gains[band] = bands.TryGetValue(band, out var gain) ? gain : 0;
+            sliderEq31.Value, sliderEq62.Value, sliderEq125.Value, sliderEq250.Value, sliderEq500.Value,
+            sliderEq1K.Value, sliderEq2K.Value, sliderEq4K.Value, sliderEq8K.Value, sliderEq16K.Value
+        };
+        foreach (var (band, gain) in bands)
+        {
+            gains[band] = gain;
         }
 
         SetEqBands(gains);

@@ -30,6 +30,7 @@ public partial class MainWindow
 
     private void ModeLatencyComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
+        _runtime!.Engine.SetLatencyProfile(GetSelectedLatencyProfile());
         UpdateLatencyProfileDetail();
         UpdateTransportDiagnostics();
     }

@@ -163,16 +163,24 @@ public sealed class CaptureEngine
     }
 
     /// <summary>
+    /// Takes the latency profile chosen since the chain was last applied, for the reports.
+    /// </summary>
+    public void SetLatencyProfile(LatencyProfile latencyProfile)
+    {
+        LatencyProfile = latencyProfile;
+        TransportDeviceProfile = BuildTransportProfile();
+    }
+
+    /// <summary>
     /// Records the latency profile and balance mode (rearOnly below zero: the rear pair only).
     /// With the assist on, a session with no binding of its own that came back under a new pair
     /// id takes over the binding its executable left behind, which is then dropped.
     /// </summary>
     public void ApplySessionRoutingAssist(IEnumerable<SessionSource> sources, int rearOnly, LatencyProfile latencyProfile, double masterBalancePreset)
     {
-        LatencyProfile = latencyProfile;
         MasterBalanceRearOnly = rearOnly < 0;
         MasterBalance = masterBalancePreset;
-        TransportDeviceProfile = BuildTransportProfile();
+        SetLatencyProfile(latencyProfile);
         if (!SessionRoutingAssistEnabled)
         {
             return;

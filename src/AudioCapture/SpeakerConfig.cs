@@ -193,6 +193,7 @@ public static class SpeakerConfigDefs
         if (definition == null ||
             string.IsNullOrWhiteSpace(definition.Label) ||
             SpeakerConfigFactory.GetBuiltInLayout(definition.LayoutId) == null ||
+            definition.ActiveSpeakers == null ||
             definition.ActiveSpeakers.Any(id => !SpeakerTargetMapper.TryGetTarget(id, out _)))
         {
             return null;

@@ -1,3 +1,4 @@
+using AudioCapture;
 using AudioMapper;
 using Xunit;
 using static AudioMapper.PresetStore;
@@ -65,8 +66,10 @@ public class PresetTests
     [InlineData("[]")]
     [InlineData("{\"Preset\":null,\"OutputDeviceId\":\"x\"}")]
     [InlineData("{\"ChannelLevels\":[1],\"Routes\":[],\"EqBands\":[],\"ActiveSpeakers\":[]}")]
-    public void TextThatIsNotAPresetGivesNull(string json)
+    [InlineData("{\"Label\":\"Quad\",\"LayoutId\":\"5.1\",\"ActiveSpeakers\":null}")]
+    public void TextThatIsNotAPresetOrSpeakerDefinitionGivesNull(string json)
     {
         Assert.Null(DeserializePreset(json));
+        Assert.Null(SpeakerConfigDefs.DeserializeDefinition(json));
     }
 }
