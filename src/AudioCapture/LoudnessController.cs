@@ -1,3 +1,4 @@
+// Stand-in for loudness correction: it keeps the correction state and computes no correction.
 namespace AudioCapture;
 
 /// <summary>

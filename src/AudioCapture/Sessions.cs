@@ -1,3 +1,7 @@
+// Stand-in for per-application routing. NAudio 2.2.1 keeps process loopback capture internal,
+// and such a capture would outgrow its callers, so none is made. This file records, restores and
+// reports the session bindings; each application's sound still reaches the speakers through the
+// one endpoint capture and the source sends.
 using System.ComponentModel;
 
 namespace AudioCapture;

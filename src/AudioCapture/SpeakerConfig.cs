@@ -292,9 +292,6 @@ public static class SpeakerConfigFactory
 
     public static IReadOnlyList<SpeakerLayout> GetLayouts() => Layouts;
 
-    public static HashSet<TargetOutChannel> GetLayoutSpeakers(string id) =>
-        GetLayout(id)?.Speakers.ToHashSet() ?? new HashSet<TargetOutChannel>();
-
     public static HashSet<TargetOutChannel> GetActiveTargets() => CurrentOutputLayout.Speakers.ToHashSet();
 
     public static void RegisterOrUpdate(SpeakerConfigDefinition definition) => SpeakerConfigDefs.AddOrUpdate(definition);

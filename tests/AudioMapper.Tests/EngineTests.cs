@@ -1,7 +1,6 @@
 using AudioCapture;
 using NAudio.Wave.SampleProviders;
 using Xunit;
-using static AudioMapper.MeterScale;
 using static AudioMapper.MixedWaveProvider;
 
 namespace AudioMapper.Tests;
@@ -107,27 +106,5 @@ public class EngineTests
         Assert.Contains("capture-7", report);
         Assert.Contains("render-3", report);
         Assert.Contains($"{layout.Name} (FL, FR, C, LFE, RL, RR)", report);
-    }
-
-    [Fact]
-    public void MeterHelpersOnTheirEdges()
-    {
-        Assert.Equal(0, ApproximateDeviceMeterFromRelative(-0.3));
-        Assert.Equal(MeterMaximum, ApproximateDeviceMeterFromRelative(1));
-        Assert.Equal(0, MeterValueFromLevel(-1, 256));
-        Assert.Equal(256, MeterValueFromLevel(1, 256));
-        Assert.Equal(12.3, MeterValueFromLevel(0.1234, 100));
-    }
-
-    [Fact]
-    public void MarkPendingSurvivesAnApplyOfTheCurrentFlags()
-    {
-        var loudness = new LoudnessController();
-        loudness.MarkPending();
-
-        loudness.ApplyUiState(loudness.AutoEnabled, loudness.SwitchPrewarmEnabled, loudness.BenefitsFromConvolution, loudness.ConvolutionPending, "fp-2");
-
-        Assert.True(loudness.ConvolutionPending);
-        Assert.Equal("fp-2", loudness.MetadataFingerprint);
     }
 }

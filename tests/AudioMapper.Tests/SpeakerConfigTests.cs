@@ -11,7 +11,6 @@ public class SpeakerConfigTests
         Assert.Equal(6, SpeakerConfigFactory.GetLayout("5.1")!.Speakers.Count);
         Assert.Equal(new[] { TargetOutChannel.FrontLeft }, SpeakerConfigFactory.GetLayout("mono")!.Speakers);
         Assert.Null(SpeakerConfigFactory.GetLayout("9.2"));
-        Assert.Empty(SpeakerConfigFactory.GetLayoutSpeakers("9.2"));
     }
 
     [Fact]
