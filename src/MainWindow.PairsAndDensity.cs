@@ -71,61 +71,61 @@ public partial class MainWindow
 
         foreach (var (meter, value) in inputTargetPairs)
         {
-            meter.Value = inputTargetLevel;
+            meter.Value = inputTargetLevel / MeterMaximum;
             // de-DE formats with a decimal comma whatever the system culture is.
             value.Text = inputTargetValue.ToString(new CultureInfo("de-DE"));
         }
 
         foreach (var (meter, value) in preMasterPairs)
         {
-            meter.Value = preMasterLevel;
+            meter.Value = preMasterLevel / MeterMaximum;
             value.Text = preMasterValue.ToString(new CultureInfo("de-DE"));
         }
 
         UpdateDensityMeter(densityScorePercent, densityReduction, stats.DensityLowLoss, stats.DensityMidLoss, stats.DensityHighLoss);
 
-        // Peak meters take level × 100 to fit the 0..100 scale. The value text uses
+        // Peak meters take the 0..1 level as it is. The value text uses
         // MeterValueFromLevel with a 256 scale instead.
-        FrontLeftPeakNormalizeMeter.Value = stats.PreNormalizationFrontLeftLevel * 100;
+        FrontLeftPeakNormalizeMeter.Value = stats.PreNormalizationFrontLeftLevel;
         FrontLeftPeakNormalizeValueText.Text = MeterValueFromLevel(stats.PreNormalizationFrontLeftLevel, 256).ToString(new CultureInfo("de-DE"));
         // Any risk above 0 turns the light red. Zero or below shows green.
         FrontLeftClipLight.Fill = new SolidColorBrush(stats.FrontLeftPeakRisk > 0
             ? Color.FromArgb(0xFF, 0xFF, 0x70, 0x7E)
             : Color.FromArgb(0xFF, 0x67, 0xD2, 0x76));
-        FrontRightPeakNormalizeMeter.Value = (stats.PreNormalizationFrontRightLevel) * 100;
+        FrontRightPeakNormalizeMeter.Value = stats.PreNormalizationFrontRightLevel;
         FrontRightPeakNormalizeValueText.Text = MeterValueFromLevel(stats.PreNormalizationFrontRightLevel, 256).ToString(new CultureInfo("de-DE"));
         FrontRightClipLight.Fill = new SolidColorBrush(stats.FrontRightPeakRisk > 0
             ? Color.FromArgb(0xFF, 0xFF, 0x70, 0x7E)
             : Color.FromArgb(0xFF, 0x67, 0xD2, 0x76));
         
-        CenterPeakNormalizeMeter.Value =stats.PreNormalizationCenterLevel * 100;
+        CenterPeakNormalizeMeter.Value =stats.PreNormalizationCenterLevel;
         CenterPeakNormalizeValueText.Text = MeterValueFromLevel(stats.PreNormalizationCenterLevel, 256).ToString(new CultureInfo("de-DE"));
         CenterClipLight.Fill = new SolidColorBrush(stats.CenterPeakRisk > 0
             ? Color.FromArgb(0xFF, 0xFF, 0x70, 0x7E)
             : Color.FromArgb(0xFF, 0x67, 0xD2, 0x76));
-        LfePeakNormalizeMeter.Value = stats.PreNormalizationLfeLevel * 100;
+        LfePeakNormalizeMeter.Value = stats.PreNormalizationLfeLevel;
         LfePeakNormalizeValueText.Text = MeterValueFromLevel(stats.PreNormalizationLfeLevel, 256).ToString(new CultureInfo("de-DE"));
         LfeClipLight.Fill = new SolidColorBrush(stats.LfePeakRisk > 0
             ? Color.FromArgb(0xFF, 0xFF, 0x70, 0x7E)
             : Color.FromArgb(0xFF, 0x67, 0xD2, 0x76));
         
-        RearLeftPeakNormalizeMeter.Value = stats.PreNormalizationRearLeftLevel * 100;
+        RearLeftPeakNormalizeMeter.Value = stats.PreNormalizationRearLeftLevel;
         RearLeftPeakNormalizeValueText.Text = MeterValueFromLevel(stats.PreNormalizationRearLeftLevel, 256).ToString(new CultureInfo("de-DE"));
         RearLeftClipLight.Fill = new SolidColorBrush(stats.RearLeftPeakRisk > 0
             ? Color.FromArgb(0xFF, 0xFF, 0x70, 0x7E)
             : Color.FromArgb(0xFF, 0x67, 0xD2, 0x76));
-        RearRightPeakNormalizeMeter.Value = stats.PreNormalizationRearRightLevel * 100;
+        RearRightPeakNormalizeMeter.Value = stats.PreNormalizationRearRightLevel;
         RearRightPeakNormalizeValueText.Text = MeterValueFromLevel(stats.PreNormalizationRearRightLevel, 256).ToString(new CultureInfo("de-DE"));
         RearRightClipLight.Fill = new SolidColorBrush(stats.RearRightPeakRisk > 0
             ? Color.FromArgb(0xFF, 0xFF, 0x70, 0x7E)
             : Color.FromArgb(0xFF, 0x67, 0xD2, 0x76));
         
-        SideLeftPeakNormalizeMeter.Value = stats.PreNormalizationSideLeftLevel * 100;
+        SideLeftPeakNormalizeMeter.Value = stats.PreNormalizationSideLeftLevel;
         SideLeftPeakNormalizeValueText.Text = MeterValueFromLevel(stats.PreNormalizationSideLeftLevel, 256).ToString(new CultureInfo("de-DE"));
         SideLeftClipLight.Fill = new SolidColorBrush(stats.SideLeftPeakRisk > 0
             ? Color.FromArgb(0xFF, 0xFF, 0x70, 0x7E)
             : Color.FromArgb(0xFF, 0x67, 0xD2, 0x76));
-        SideRightPeakNormalizeMeter.Value = stats.PreNormalizationSideRightLevel * 100;
+        SideRightPeakNormalizeMeter.Value = stats.PreNormalizationSideRightLevel;
         SideRightPeakNormalizeValueText.Text = MeterValueFromLevel(stats.PreNormalizationSideRightLevel, 256).ToString(new CultureInfo("de-DE"));
         SideRightClipLight.Fill = new SolidColorBrush(stats.SideRightPeakRisk > 0
             ? Color.FromArgb(0xFF, 0xFF, 0x70, 0x7E)

@@ -46,7 +46,7 @@ public partial class MainWindow
 
         // Custom and the built-ins are found by name before the stored presets, so a name of theirs
         // takes its next free form, e.g. "Cinema 5.1 (2)".
-        presetName = CreateUniquePresetName(presetName, _presetCatalog.Where(preset => !IsStoredPreset(preset)).Select(preset => preset.Name));
+        presetName = CreateUniquePresetName(presetName, _presetCatalog.Where(entry => !IsStoredPreset(entry)).Select(entry => entry.Name));
         var preset = GetCurrentPresetSnapshot();
         // The speaker equalizer part of the snapshot is replaced by the current control state
         // before anything is written.
