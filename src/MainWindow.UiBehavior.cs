@@ -135,7 +135,8 @@ public partial class MainWindow
         RefreshPresetCollection(preset.Name);
         SaveSettings();
         _hasNamedPresetBeforeCurrent = HasExplicitBindingsForDevicePair();
-        // The equalizer panel is cleared only after the imported preset has been loaded.
+        // The contour goes into the equalizer only after the imported preset has been loaded; with
+        // no bands it leaves the preset's EQ as it is.
         ClearEqualizerPanelOnPresetImport();
         UpdateLoudnessCorrection();
         ResetSlidersStatusToNeutral();

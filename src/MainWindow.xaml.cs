@@ -247,6 +247,7 @@ namespace AudioMapper
 
             CleanupAudio();
             UpdateTransportUi(isStarting: false);
+            UpdateTransportDiagnostics();
             SetStatus("Stopped", "Audio mapping stopped.");
             RestoreFromTray();
         }

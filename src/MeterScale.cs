@@ -1,7 +1,7 @@
 namespace AudioMapper;
 
 /// <summary>
-/// Scales for the monitor readouts. The meters run from 0 to MeterMaximum.
+/// Scales for the monitor readouts: the pair monitors work on 0..MeterMaximum.
 /// </summary>
 public static class MeterScale
 {

@@ -144,7 +144,8 @@ public sealed class CaptureEngine
     public bool SessionRoutingAssistEnabled { get; set; }
 
     /// <summary>
-    /// The latency profile and balance mode the chain was last applied with, for the reports.
+    /// The latency profile last chosen and the balance mode the chain was last applied with, for
+    /// the reports.
     /// </summary>
     public LatencyProfile LatencyProfile { get; private set; } = DiagRuntimeState.GetLatencyProfile(null);
     public bool MasterBalanceRearOnly { get; private set; }
