@@ -767,14 +767,13 @@ public partial class MainWindow : Window
     /// <summary>
     /// Maximum 100 is the scale the monitor code assumes when it multiplies 0..1 levels by 100.
     /// </summary>
-    private static ProgressBar CreateMeter() =>
-        new() { Width = 140, Height = 8, Maximum = 100, Margin = new Thickness(0, 2, 6, 2) };
+    private static ProgressBar CreateMeter(double maximum = 100) =>
+        new() { Width = 140, Height = 8, Maximum = maximum, Margin = new Thickness(0, 2, 6, 2) };
 
     /// <summary>
     /// A gain reduction or activity, 0..1 as the mixer gives it.
     /// </summary>
-    private static ProgressBar CreateReductionMeter() =>
-        new() { Width = 140, Height = 8, Maximum = 1, Margin = new Thickness(0, 2, 6, 2) };
+    private static ProgressBar CreateReductionMeter() => CreateMeter(1);
 
     private static Slider CreateSlider(double minimum, double maximum) =>
         new() { Width = 160, Minimum = minimum, Maximum = maximum };
