@@ -58,13 +58,12 @@ public partial class MainWindow
         }
 
         var inputTargetLevel = Math.Clamp(ApproximateDeviceMeterFromRelative(stats.InputPeakAbs), 0, MeterMaximum);
-        // Math.Max keeps the pre-master level from falling below the input level.
-        var preMasterLevel = Math.Max(inputTargetLevel, Math.Clamp(stats.MasterMeter, 0, MeterMaximum));
+        var preMasterLevel = Math.Clamp(stats.MasterMeter, 0, MeterMaximum);
         var inputTargetValue = Math.Clamp(ApproximateDeviceMeterFromRelative(stats.InputPeakAbs), 0, 100);
         var preMasterValue = MeterValueFromLevel(_runtime!.Engine.MasterVolume * inputTargetLevel / MeterMaximum, MeterMaximum);
-        // A ratio of pre-master to input, so it is at least 1 whenever input is above 0. Input 0
-        // gives 0. Example: input 40 and master meter 60 give pre-master 60, score 1.5, and 150
-        // percent before clamping to MeterMaximum.
+        // A ratio of pre-master to input; input 0 gives 0. Example: input 40 and master meter 60
+        // give score 1.5, and 150 percent before clamping to MeterMaximum. A pre-master level below
+        // the input shows as reduction: input 60 and master meter 40 give 20.
         var densityScore = inputTargetLevel <= 0 ? 0 : (preMasterLevel / inputTargetLevel);
         var densityReduction = inputTargetLevel <= 0 ? 0 : Math.Clamp(inputTargetLevel - preMasterLevel, 0, MeterMaximum);
         var densityScorePercent = Math.Clamp(densityScore * 100, 0, MeterMaximum);
