@@ -130,7 +130,8 @@ public partial class MainWindow
         }
 
         // The flag suppresses SessionEntry_PropertyChanged while the three properties are set.
-        // Finally clears it even if an update throws.
+        // Finally restores it even if an update throws, so a caller's loading state is kept.
+        var wasLoading = _isLoadingControls;
         _isLoadingControls = true;
         try
         {
@@ -148,7 +149,7 @@ public partial class MainWindow
         }
         finally
         {
-            _isLoadingControls = false;
+            _isLoadingControls = wasLoading;
         }
     }
 
@@ -239,10 +240,13 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Devices fall back to the engine's current ids. Either way the rear balance slider ends at 0.
+    /// Devices fall back to the engine's current ids. Either way the rear balance slider ends at 0
+    /// and the rear-only toggle unchecked; a caller's loading state is kept.
     /// </summary>
     private void LoadRearBalanceForCurrentBinding()
     {
+        var wasLoading = _isLoadingControls;
+        RearBalanceRearOnlyToggle.IsChecked = false;
         var outputDevice = GetCurrentOutputDevice()
             ?? enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active)
                 .FirstOrDefault(device => string.Equals(device.ID, _runtime!.Engine.CurrentOutputId, StringComparison.OrdinalIgnoreCase));
@@ -254,7 +258,7 @@ public partial class MainWindow
             sliderRearPairBalance.Value = 0;
             _isLoadingControls = true;
             SyncRearBalanceControls();
-            _isLoadingControls = false;
+            _isLoadingControls = wasLoading;
             return;
         }
 
@@ -267,7 +271,7 @@ public partial class MainWindow
         }
         finally
         {
-            _isLoadingControls = false;
+            _isLoadingControls = wasLoading;
         }
     }
 
@@ -298,8 +302,6 @@ public partial class MainWindow
 
     private void SyncRearBalanceControls()
     {
-        // The rear-only toggle is always reset to unchecked before the balance text is refreshed.
-        RearBalanceRearOnlyToggle.IsChecked = false;
         UpdateSummaryValues(
             new TextBlock[] { RearPairBalanceValueText },
             percentFormat: "0",
