@@ -457,14 +457,14 @@ namespace AudioMapper
                     SideLeftPeakNormalizeMeter.Value);
                 SideRightPeakNormalizeValueText.Text = FormatReductionValue(
                     SideRightPeakNormalizeMeter.Value);
-                SetClipLight(FrontLeftClipLight, FrontLeftPeakNormalizeMeter.Value);
-                SetClipLight(FrontRightClipLight, FrontRightPeakNormalizeMeter.Value);
-                SetClipLight(CenterClipLight, CenterPeakNormalizeMeter.Value);
-                SetClipLight(LfeClipLight, LfePeakNormalizeMeter.Value);
-                SetClipLight(RearLeftClipLight, RearLeftPeakNormalizeMeter.Value);
-                SetClipLight(RearRightClipLight, RearRightPeakNormalizeMeter.Value);
-                SetClipLight(SideLeftClipLight, SideLeftPeakNormalizeMeter.Value);
-                SetClipLight(SideRightClipLight, SideRightPeakNormalizeMeter.Value);
+                SetClipLight(FrontLeftClipLight, FinalGuardFrontLeftMeter.Value);
+                SetClipLight(FrontRightClipLight, FinalGuardFrontRightMeter.Value);
+                SetClipLight(CenterClipLight, FinalGuardCenterMeter.Value);
+                SetClipLight(LfeClipLight, FinalGuardLfeMeter.Value);
+                SetClipLight(RearLeftClipLight, FinalGuardRearLeftMeter.Value);
+                SetClipLight(RearRightClipLight, FinalGuardRearRightMeter.Value);
+                SetClipLight(SideLeftClipLight, FinalGuardSideLeftMeter.Value);
+                SetClipLight(SideRightClipLight, FinalGuardSideRightMeter.Value);
             }
         }
     }
