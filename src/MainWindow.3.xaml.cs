@@ -269,6 +269,8 @@ public partial class MainWindow : Window
             return;
         }
 
+        IWaveIn? capture = null;
+        WasapiOut? player = null;
         var stage = "initializing";
         try
         {
@@ -280,7 +282,7 @@ public partial class MainWindow : Window
             var (bufferedMilliseconds, requestedLatencyMs, latencyLabel) = GetLatencyProfile(GetSelectedLatencyProfileTag());
 
             stage = "creating source capture";
-            IWaveIn capture = sourceDevice.UseLoopback
+            capture = sourceDevice.UseLoopback
                 ? new WasapiLoopbackCapture(sourceDevice.Device)
                 : new WasapiCapture(sourceDevice.Device);
 
@@ -325,7 +327,7 @@ public partial class MainWindow : Window
             var deviceWaveProvider = CreateWaveProviderForDevice(outputSampleProvider, mixFormat);
 
             stage = "initializing output device";
-            var player = new WasapiOut(outputDevice, AudioClientShareMode.Shared, false, requestedLatencyMs);
+            player = new WasapiOut(outputDevice, AudioClientShareMode.Shared, false, requestedLatencyMs);
             player.Init(deviceWaveProvider);
 
             stage = "starting output playback";
@@ -368,7 +370,14 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             // The stage string records how far setup got, so the error detail points at the step
-            // that threw.
+            // that threw. A capture or player made but not yet stored is released here.
+            if (sourceCapture == null)
+            {
+                player?.Stop();
+                player?.Dispose();
+                capture?.StopRecording();
+                capture?.Dispose();
+            }
             CleanupAudio();
             var detail = outputDevice == null
                 ? ex.Message
