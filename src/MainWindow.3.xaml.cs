@@ -329,6 +329,7 @@ public partial class MainWindow : Window
             stage = "initializing output device";
             player = new WasapiOut(outputDevice, AudioClientShareMode.Shared, false, requestedLatencyMs);
             player.Init(deviceWaveProvider);
+            player.PlaybackStopped += WavePlayer_PlaybackStopped;
 
             stage = "starting output playback";
             // Playback starts before capture, and ReadFully makes the buffer return silence while

@@ -287,6 +287,26 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// Raised when playback ends. Only the running player's end (the output device went away or
+    /// failed) stops the mapping: a stop from the app, or a failed start, leaves no such player.
+    /// </summary>
+    private void WavePlayer_PlaybackStopped(object? sender, StoppedEventArgs e)
+    {
+        Dispatcher.BeginInvoke(() =>
+        {
+            if (sender == null || !ReferenceEquals(sender, wavePlayer))
+            {
+                return;
+            }
+
+            CleanupAudio();
+            UpdateTransportUi(isStarting: false);
+            UpdateTransportDiagnostics();
+            SetStatus("Error", e.Exception != null ? $"Output stopped: {e.Exception.Message}" : "The output device stopped playing.");
+        });
+    }
+
+    /// <summary>
     /// Rebuilds the pipeline with the current settings when mapping runs; otherwise does nothing.
     /// </summary>
     private void RestartMappingIfRunning()
