@@ -45,8 +45,11 @@ public partial class MainWindow
         }
 
         // Custom and the built-ins are found by name before the stored presets, so a name of theirs
-        // takes its next free form, e.g. "Cinema 5.1 (2)".
-        presetName = CreateUniquePresetName(presetName, _presetCatalog.Where(entry => !IsStoredPreset(entry)).Select(entry => entry.Name));
+        // takes its next form that no preset holds, e.g. "Cinema 5.1 (2)".
+        if (_presetCatalog.Any(entry => !IsStoredPreset(entry) && string.Equals(entry.Name, presetName, StringComparison.OrdinalIgnoreCase)))
+        {
+            presetName = CreateUniquePresetName(presetName, _presetCatalog.Select(entry => entry.Name));
+        }
         var preset = GetCurrentPresetSnapshot();
         // The speaker equalizer part of the snapshot is replaced by the current control state
         // before anything is written.
