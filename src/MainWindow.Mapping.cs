@@ -144,7 +144,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Brings the controls in line with the state fields: level sliders, route toggles, the selected
-    /// devices and the output's volume, the mode toggles and the readouts.
+    /// devices, the mode toggles and the readouts.
     /// </summary>
     private void UpdateUiFromState()
     {
@@ -152,8 +152,6 @@ public partial class MainWindow : Window
         SyncRouteButtonsFromState();
         SelectedSourceText.Text = sourceDevice?.DisplayName ?? "No source selected";
         ApplyOutputDeviceProfile(outputDevice);
-        ApplyDeviceVolumeFromSelection();
-        RefreshEndpointVolumeNotifications();
         RefreshSelectableDeviceCombos();
         UpdateEqModeUi();
         UpdateDiagnosticsMode();

@@ -304,9 +304,12 @@ namespace AudioMapper
             uiReady = true;
 
             // When this returns false, transport UI, status text and the walkthrough are all
-            // skipped.
+            // skipped; the master slider still takes the kept output's volume, as a confirmed
+            // choice gives it.
             if (!ShowDeviceSelectionPopup(showWhenNoDevices: true))
             {
+                ApplyDeviceVolumeFromSelection();
+                RefreshEndpointVolumeNotifications();
                 return;
             }
 
