@@ -266,8 +266,8 @@ public partial class MainWindow
         // Cleared after the load, so a snapshot set while loading is discarded when a preset is
         // picked from the list.
         _activeNamedPresetSnapshot = null;
-        _hasNamedPresetBeforeCurrent = TryFindPresetForDevicePair(preset.RecordingDeviceName, preset.PlaybackDeviceName, out _);
-        SetLoudnessPortableState(preset.MetadataFingerprint?.Trim());
+        _hasNamedPresetForDevicePair = TryFindPresetForDevicePair(preset.RecordingDeviceName, preset.PlaybackDeviceName, out _);
+        SetLoudnessMetadataFingerprint(preset.MetadataFingerprint?.Trim());
         UpdateLoudnessCorrection();
         StatusText.Text = preset.Name;
     }
@@ -277,7 +277,7 @@ public partial class MainWindow
         _activeNamedPresetSnapshot = null;
         PresetComboBox.SelectedItem = null;
         PresetNameTextBox.Text = string.Empty;
-        SetLoudnessPortableState(null);
+        SetLoudnessMetadataFingerprint(null);
         UpdateDeleteButtonState();
     }
 
@@ -285,7 +285,7 @@ public partial class MainWindow
     /// Re-applies the controller's current flags and changes only the fingerprint. With no
     /// controller this does nothing.
     /// </summary>
-    private void SetLoudnessPortableState(string? metadataFingerprint)
+    private void SetLoudnessMetadataFingerprint(string? metadataFingerprint)
     {
         if (_loudnessController == null)
             return;
@@ -318,7 +318,7 @@ public partial class MainWindow
         PresetComboBox.SelectedItem = selectedPreset;
         var currentState = CaptureCurrentPresetFingerprintState();
         var hasExplicitConfiguration = HasExplicitPresetConfiguration(currentState);
-        _hasNamedPresetBeforeCurrent = TryFindPresetForCurrentDeviceState(currentState, out _);
+        _hasNamedPresetForDevicePair = TryFindPresetForCurrentDeviceState(currentState, out _);
         _hasExplicitPresetConfigurationBeforeCurrent = hasExplicitConfiguration;
         // The freshly selected preset counts as unmodified.
         _isCurrentNamedPresetModified = false;

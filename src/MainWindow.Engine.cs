@@ -27,8 +27,8 @@ public partial class MainWindow
     /// </summary>
     private bool _loudnessContourEqSyncGuard;
 
-    private readonly SpeakerEqEditBuffer _frontLeftEqController = new();
-    private readonly SpeakerEqEditBuffer _frontRightEqController = new();
+    private readonly SpeakerEqEditBuffer _frontLeftEqEditBuffer = new();
+    private readonly SpeakerEqEditBuffer _frontRightEqEditBuffer = new();
     private List<OutputChannelOption>? _outputChannelOptions;
     private ICollectionView? _sessionsView;
 
@@ -48,7 +48,7 @@ public partial class MainWindow
     /// The balance the master balance mode acts on: the rear pair's in rear-only mode, the front
     /// pair's otherwise.
     /// </summary>
-    private double MasterBalancePreset => MasterBalanceRearOnlyToggle.IsChecked == true
+    private double MasterBalance => MasterBalanceRearOnlyToggle.IsChecked == true
         ? sliderRearPairBalance.Value
         : sliderFrontPairBalance.Value;
 
@@ -141,8 +141,8 @@ public partial class MainWindow
         foreach (var entry in SessionMappings)
         {
             entry.Source.IsSelected = false;
-            entry.LeftTarget = _outputChannelOptions.FirstOrDefault(option => GouvernanceRouteSourceSuggestsChannel(entry, option));
-            entry.RightTarget = _outputChannelOptions.FirstOrDefault(option => GouvernanceRouteSourceSuggestsChannel(entry, option, right: true));
+            entry.LeftTarget = _outputChannelOptions.FirstOrDefault(option => RouteSourceSuggestsChannel(entry, option));
+            entry.RightTarget = _outputChannelOptions.FirstOrDefault(option => RouteSourceSuggestsChannel(entry, option, right: true));
         }
     }
 
@@ -282,12 +282,12 @@ public partial class MainWindow
         var band = Array.IndexOf(leftSliders, sender);
         if (band >= 0)
         {
-            ApplySpeakerEqBand(TargetOutChannel.FrontLeft, _frontLeftEqController, leftSliders, band, FrontLeftGainLabel);
+            ApplySpeakerEqBand(TargetOutChannel.FrontLeft, _frontLeftEqEditBuffer, leftSliders, band, FrontLeftGainLabel);
         }
         else
         {
             var rightSliders = FrontRightSpeakerEqSliders;
-            ApplySpeakerEqBand(TargetOutChannel.FrontRight, _frontRightEqController, rightSliders, Array.IndexOf(rightSliders, sender), FrontRightGainLabel);
+            ApplySpeakerEqBand(TargetOutChannel.FrontRight, _frontRightEqEditBuffer, rightSliders, Array.IndexOf(rightSliders, sender), FrontRightGainLabel);
         }
 
         MarkPresetCustom();
@@ -300,7 +300,7 @@ public partial class MainWindow
     private void ApplySpeakerEqBand(TargetOutChannel channel, SpeakerEqEditBuffer buffer, Slider[] sliders, int band, TextBlock gainLabel)
     {
         var bands = buffer.Set(band, sliders[band].Value);
-        _runtime!.Engine.SetSpeakerBypass(channel, bands, 0, sliders.Select(slider => slider.Value).ToArray());
+        _runtime!.Engine.SetSpeakerEq(channel, bands, 0, sliders.Select(slider => slider.Value).ToArray());
         gainLabel.Text = $"{sliders[band].Value:0.0} dB";
     }
 
@@ -310,9 +310,9 @@ public partial class MainWindow
     /// </summary>
     private void ApplySpeakerEqSections()
     {
-        var followSliders = Enumerable.Repeat(new SpeakerFilterState { Bypassed = true }, BiquadFilter.NumBands).ToArray();
-        _runtime!.Engine.SetSpeakerBypass(TargetOutChannel.FrontLeft, followSliders, 0, FrontLeftSpeakerEqSliders.Select(slider => slider.Value).ToArray());
-        _runtime.Engine.SetSpeakerBypass(TargetOutChannel.FrontRight, followSliders, 0, FrontRightSpeakerEqSliders.Select(slider => slider.Value).ToArray());
+        var followSliders = Enumerable.Repeat(new SpeakerFilterState { Bypassed = true }, SpeakerEq.NumBands).ToArray();
+        _runtime!.Engine.SetSpeakerEq(TargetOutChannel.FrontLeft, followSliders, 0, FrontLeftSpeakerEqSliders.Select(slider => slider.Value).ToArray());
+        _runtime.Engine.SetSpeakerEq(TargetOutChannel.FrontRight, followSliders, 0, FrontRightSpeakerEqSliders.Select(slider => slider.Value).ToArray());
     }
 
     /// <summary>
@@ -355,11 +355,11 @@ public partial class MainWindow
     /// <summary>
     /// Writes each balance into its text as the levels of both speakers, e.g. "L 80% | R 100%".
     /// </summary>
-    private static void UpdateSummaryValues(TextBlock[] targets, string percentFormat, (Func<double, (double Left, double Right)> Split, double Value)[] format)
+    private static void UpdateSummaryValues(TextBlock[] targets, string percentFormat, (Func<double, (double Left, double Right)> Split, double Value)[] balances)
     {
         for (var index = 0; index < targets.Length; index++)
         {
-            var (left, right) = format[index].Split(format[index].Value);
+            var (left, right) = balances[index].Split(balances[index].Value);
             targets[index].Text = $"L {(left * 100).ToString(percentFormat, CultureInfo.CurrentCulture)}% | R {(right * 100).ToString(percentFormat, CultureInfo.CurrentCulture)}%";
         }
     }
@@ -368,7 +368,7 @@ public partial class MainWindow
     /// The detailed monitors read the speaker pairs' meters, which only update while that section
     /// is open, so it opens with them.
     /// </summary>
-    private void ShowSession()
+    private void ShowDetailedMonitors()
     {
         DetailedMonitorsContent.Visibility = Visibility.Visible;
         SpeakerPairsExpander.IsExpanded = true;
@@ -385,23 +385,23 @@ public partial class MainWindow
     /// Compact leaves the detailed-monitor panel out; otherwise it shows while the detailed
     /// monitors are on, and follows the window's width.
     /// </summary>
-    private void RestoreCompact(bool compact)
+    private void ApplyCompactMode(bool compact)
     {
         var showDetails = !compact && AreDetailedMonitorsEnabled;
         DetailedMonitorsContent.Visibility = showDetails ? Visibility.Visible : Visibility.Collapsed;
-        SizeChanged -= MainWindow_SizeChangedParent;
+        SizeChanged -= MainWindow_SizeChangedForDetailedMonitors;
         if (showDetails)
         {
-            SizeChanged += MainWindow_SizeChangedParent;
+            SizeChanged += MainWindow_SizeChangedForDetailedMonitors;
         }
     }
 
     private void CompactModeToggle_Click(object sender, RoutedEventArgs e)
     {
-        RestoreCompact(CompactModeToggle.IsChecked == true);
+        ApplyCompactMode(CompactModeToggle.IsChecked == true);
     }
 
-    private void MainWindow_SizeChangedParent(object sender, SizeChangedEventArgs e)
+    private void MainWindow_SizeChangedForDetailedMonitors(object sender, SizeChangedEventArgs e)
     {
         ArrangeDetailedMonitors(e.NewSize.Width);
     }

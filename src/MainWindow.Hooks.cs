@@ -65,7 +65,7 @@ public partial class MainWindow
     /// <summary>
     /// Sets the runtime flag and forces the toggle to match, so calls from code leave the button,
     /// its colour and the engine in step. With clearOverrides false, the per-channel sliders and
-    /// engine state are kept, but the stepper buffers are still cleared.
+    /// engine state are kept, but the edit buffers are still cleared.
     /// </summary>
     private void ApplyPerChannelEqMode(bool isEnabled, bool clearOverrides = true)
     {
@@ -75,7 +75,7 @@ public partial class MainWindow
             PerChannelEqModeToggle.IsChecked = true; // stelle Zustand sicher
             PerChannelEqModeToggle.Background = System.Windows.Media.Brushes.DodgerBlue;
             
-            // Disable unified EQ controls (StereoPairCard)
+            // Disable unified EQ controls (FrontPairCard)
             FrontPairEqControls?.SetValue(IsEnabledProperty, false);
             
             // Enable individual per-channel sections
@@ -88,7 +88,7 @@ public partial class MainWindow
             PerChannelEqModeToggle.IsChecked = false; // stelle Zustand sicher
             PerChannelEqModeToggle.Background = System.Windows.Media.Brushes.LightGray;
             
-            // Enable unified EQ controls (StereoPairCard)
+            // Enable unified EQ controls (FrontPairCard)
             FrontPairEqControls?.SetValue(IsEnabledProperty, true);
             
             // Clear per-channel overrides so unified settings take effect
@@ -100,9 +100,9 @@ public partial class MainWindow
                 {
                     // Each front channel gets a fresh array of NumBands default filter states, so
                     // no per-band override survives.
-                    _runtime.Engine.SetSpeakerBypass(
+                    _runtime.Engine.SetSpeakerEq(
                         AudioCapture.TargetOutChannel.FrontLeft + ch - 1,
-                        new AudioCapture.SpeakerFilterState[AudioCapture.BiquadFilter.NumBands],
+                        new AudioCapture.SpeakerFilterState[AudioCapture.SpeakerEq.NumBands],
                         0,
                         _runtime.Engine.Channel1Eq<double>()
                     );
@@ -114,11 +114,11 @@ public partial class MainWindow
                 sliderFrontLeftEq125.Value = 0.0;
                 sliderFrontLeftEq250.Value = 0.0;
                 sliderFrontLeftEq500.Value = 0.0;
-                sliderFrontLeft1KckE.Value = 0.0;
-                sliderFrontLeft2KckE.Value = 0.0;
-                sliderFrontLeft4KckE.Value = 0.0;
-                sliderFrontLeft8KckE.Value = 0.0;
-                sliderFrontLeft16KckE.Value = 0.0;
+                sliderFrontLeftEq1K.Value = 0.0;
+                sliderFrontLeftEq2K.Value = 0.0;
+                sliderFrontLeftEq4K.Value = 0.0;
+                sliderFrontLeftEq8K.Value = 0.0;
+                sliderFrontLeftEq16K.Value = 0.0;
                 
                 // Reset Channel-2 (FR) per-channel EQ controls to 0.0 dB
                 sliderFrontRightEq31.Value = 0.0;
@@ -126,11 +126,11 @@ public partial class MainWindow
                 sliderFrontRightEq125.Value = 0.0;
                 sliderFrontRightEq250.Value = 0.0;
                 sliderFrontRightEq500.Value = 0.0;
-                sliderFrontRight1KckE.Value = 0.0;
-                sliderFrontRight2KckE.Value = 0.0;
-                sliderFrontRight4KckE.Value = 0.0;
-                sliderFrontRight8KckE.Value = 0.0;
-                sliderFrontRight16KckE.Value = 0.0;
+                sliderFrontRightEq1K.Value = 0.0;
+                sliderFrontRightEq2K.Value = 0.0;
+                sliderFrontRightEq4K.Value = 0.0;
+                sliderFrontRightEq8K.Value = 0.0;
+                sliderFrontRightEq16K.Value = 0.0;
                 
                 FrontLeftGainLabel.Text = "0.0 dB";
                 FrontRightGainLabel.Text = "0.0 dB";
@@ -140,9 +140,9 @@ public partial class MainWindow
             FrontLeftEqSection?.SetValue(IsEnabledProperty, false);
             FrontRightEqSection?.SetValue(IsEnabledProperty, false);
             
-            // Clear per-channel EQ stepper edit buffers
-            _frontLeftEqController.Clear();
-            _frontRightEqController.Clear();
+            // Clear per-channel EQ edit buffers
+            _frontLeftEqEditBuffer.Clear();
+            _frontRightEqEditBuffer.Clear();
         }
     }
 
@@ -176,20 +176,20 @@ public partial class MainWindow
         if (expand)
         {
             // Bei Erweiterung sicherstellen, dass Session-Layout sichtbar ist
-            SizeChanged -= MainWindow_SizeChangedParent; // doppelte Registrierung vermeiden
-            SizeChanged += MainWindow_SizeChangedParent;
-            ShowSession();
+            SizeChanged -= MainWindow_SizeChangedForDetailedMonitors; // doppelte Registrierung vermeiden
+            SizeChanged += MainWindow_SizeChangedForDetailedMonitors;
+            ShowDetailedMonitors();
             RefreshStatus();
         }
         else
         {
-            RestoreCompact(true);
+            ApplyCompactMode(true);
         }
     }
 
-    private void ClearEqualizerPanelOnPresetImport()
+    private void ApplyEmptyContourOnPresetImport()
     {
-        // The guard is raised for the whole clear and lowered in finally, so an exception cannot
+        // The guard is raised for the whole write and lowered in finally, so an exception cannot
         // leave it stuck. The empty dictionary passes no contour bands at all.
         _loudnessContourEqSyncGuard = true;
         try

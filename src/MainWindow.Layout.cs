@@ -360,11 +360,11 @@ public partial class MainWindow : Window
     internal Slider sliderFrontLeftEq125 = CreateEqSlider();
     internal Slider sliderFrontLeftEq250 = CreateEqSlider();
     internal Slider sliderFrontLeftEq500 = CreateEqSlider();
-    internal Slider sliderFrontLeft1KckE = CreateEqSlider();
-    internal Slider sliderFrontLeft2KckE = CreateEqSlider();
-    internal Slider sliderFrontLeft4KckE = CreateEqSlider();
-    internal Slider sliderFrontLeft8KckE = CreateEqSlider();
-    internal Slider sliderFrontLeft16KckE = CreateEqSlider();
+    internal Slider sliderFrontLeftEq1K = CreateEqSlider();
+    internal Slider sliderFrontLeftEq2K = CreateEqSlider();
+    internal Slider sliderFrontLeftEq4K = CreateEqSlider();
+    internal Slider sliderFrontLeftEq8K = CreateEqSlider();
+    internal Slider sliderFrontLeftEq16K = CreateEqSlider();
     internal StackPanel FrontRightEqSection = new() { IsEnabled = false };
     internal TextBlock FrontRightGainLabel = new() { Text = "0.0 dB" };
     internal Slider sliderFrontRightEq31 = CreateEqSlider();
@@ -372,11 +372,11 @@ public partial class MainWindow : Window
     internal Slider sliderFrontRightEq125 = CreateEqSlider();
     internal Slider sliderFrontRightEq250 = CreateEqSlider();
     internal Slider sliderFrontRightEq500 = CreateEqSlider();
-    internal Slider sliderFrontRight1KckE = CreateEqSlider();
-    internal Slider sliderFrontRight2KckE = CreateEqSlider();
-    internal Slider sliderFrontRight4KckE = CreateEqSlider();
-    internal Slider sliderFrontRight8KckE = CreateEqSlider();
-    internal Slider sliderFrontRight16KckE = CreateEqSlider();
+    internal Slider sliderFrontRightEq1K = CreateEqSlider();
+    internal Slider sliderFrontRightEq2K = CreateEqSlider();
+    internal Slider sliderFrontRightEq4K = CreateEqSlider();
+    internal Slider sliderFrontRightEq8K = CreateEqSlider();
+    internal Slider sliderFrontRightEq16K = CreateEqSlider();
 
     internal ToggleButton RearBalanceRearOnlyToggle = new() { Content = "Rear only" };
     internal ToggleButton MasterBalanceRearOnlyToggle = new() { Content = "Master balance: rear only" };
@@ -504,7 +504,7 @@ public partial class MainWindow : Window
         LatencyProfileComboBox.DisplayMemberPath = "Label";
         LatencyProfileComboBox.SelectedValuePath = "Id";
         LatencyProfileComboBox.SelectionChanged += LatencyProfileComboBox_SelectionChanged;
-        LatencyProfileComboBox.SelectionChanged += ModeLatencyComboBox_SelectionChanged;
+        LatencyProfileComboBox.SelectionChanged += LatencyProfileComboBox_ApplyToEngine;
         CaptureDeviceComboBox.SelectionChanged += CaptureDeviceComboBox_SelectionChanged;
         OutputDeviceComboBox.SelectionChanged += OutputDeviceComboBox_SelectionChanged;
         SpeakerConfigComboBox.SelectionChanged += SpeakerConfigComboBox_SelectionChanged;

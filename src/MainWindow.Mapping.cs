@@ -203,18 +203,18 @@ public partial class MainWindow : Window
     private void StopMapping_Click(object sender, RoutedEventArgs e)
     {
         CleanupAudio();
-        UpdateTransportUi(isStarting: false);
+        UpdateTransportUi(isRunning: false);
         UpdateTransportDiagnostics();
         SetStatus("Stopped", "Audio mapping stopped.");
     }
 
     /// <summary>
-    /// isStarting is true once mapping runs: Start is then disabled and Stop enabled.
+    /// isRunning is true while mapping runs: Start is then disabled and Stop enabled.
     /// </summary>
-    private void UpdateTransportUi(bool isStarting)
+    private void UpdateTransportUi(bool isRunning)
     {
-        StartMapping.IsEnabled = !isStarting;
-        StopMapping.IsEnabled = isStarting;
+        StartMapping.IsEnabled = !isRunning;
+        StopMapping.IsEnabled = isRunning;
         UpdateDspChainText();
     }
 
@@ -276,7 +276,7 @@ public partial class MainWindow : Window
         Dispatcher.BeginInvoke(() =>
         {
             CleanupAudio();
-            UpdateTransportUi(isStarting: false);
+            UpdateTransportUi(isRunning: false);
             UpdateTransportDiagnostics();
             SetStatus(
                 e.Exception != null ? "Error" : "Stopped",
@@ -300,7 +300,7 @@ public partial class MainWindow : Window
             }
 
             CleanupAudio();
-            UpdateTransportUi(isStarting: false);
+            UpdateTransportUi(isRunning: false);
             UpdateTransportDiagnostics();
             SetStatus("Error", e.Exception != null ? $"Output stopped: {e.Exception.Message}" : "The output device stopped playing.");
         });

@@ -30,7 +30,7 @@ public partial class MainWindow
     /// </summary>
     private AudioMapperPreset? _activeNamedPresetSnapshot;
 
-    private bool _hasNamedPresetBeforeCurrent;
+    private bool _hasNamedPresetForDevicePair;
     private bool _hasExplicitPresetConfigurationBeforeCurrent;
     private bool _isCurrentNamedPresetModified;
     private PresetFingerprint? _currentNamedPresetFingerprint;
@@ -38,13 +38,13 @@ public partial class MainWindow
     private Slider[] FrontLeftSpeakerEqSliders => new[]
     {
         sliderFrontLeftEq31, sliderFrontLeftEq62, sliderFrontLeftEq125, sliderFrontLeftEq250, sliderFrontLeftEq500,
-        sliderFrontLeft1KckE, sliderFrontLeft2KckE, sliderFrontLeft4KckE, sliderFrontLeft8KckE, sliderFrontLeft16KckE
+        sliderFrontLeftEq1K, sliderFrontLeftEq2K, sliderFrontLeftEq4K, sliderFrontLeftEq8K, sliderFrontLeftEq16K
     };
 
     private Slider[] FrontRightSpeakerEqSliders => new[]
     {
         sliderFrontRightEq31, sliderFrontRightEq62, sliderFrontRightEq125, sliderFrontRightEq250, sliderFrontRightEq500,
-        sliderFrontRight1KckE, sliderFrontRight2KckE, sliderFrontRight4KckE, sliderFrontRight8KckE, sliderFrontRight16KckE
+        sliderFrontRightEq1K, sliderFrontRightEq2K, sliderFrontRightEq4K, sliderFrontRightEq8K, sliderFrontRightEq16K
     };
 
     /// <summary>
@@ -111,7 +111,7 @@ public partial class MainWindow
             SideLeftChannelProtectionMaxGain = sliderFinalGuardSideLeft.Value,
             SideRightChannelProtectionMaxGain = sliderFinalGuardSideRight.Value,
             MasterBalanceRearOnly = MasterBalanceRearOnlyToggle.IsChecked == true,
-            SpeakerEqualizer = CaptureLegacySpeakerControlState(),
+            SpeakerEqualizer = CaptureSpeakerEqualizerState(),
             MetadataFingerprint = _loudnessController.MetadataFingerprint
         };
     }
@@ -119,7 +119,7 @@ public partial class MainWindow
     /// <summary>
     /// The per-speaker EQ sliders of the front pair.
     /// </summary>
-    private SpeakerEqualizerState CaptureLegacySpeakerControlState()
+    private SpeakerEqualizerState CaptureSpeakerEqualizerState()
     {
         return new SpeakerEqualizerState
         {
@@ -273,7 +273,7 @@ public partial class MainWindow
     private bool TryFindPresetForCurrentDeviceState(PresetFingerprint state, [NotNullWhen(true)] out AudioMapperPreset? preset) =>
         TryFindPresetForDevicePair(state.RecordingDeviceName, state.PlaybackDeviceName, out preset);
 
-    private bool HasExplicitBindingsForDevicePair() =>
+    private bool HasNamedPresetForDevicePair() =>
         TryFindPresetForDevicePair(GetCurrentInputDevice()?.ID, GetCurrentOutputDevice()?.ID, out _);
 
     /// <summary>
@@ -309,7 +309,7 @@ public partial class MainWindow
     /// <summary>
     /// After a save or import the controls equal the stored preset, so they count as unmodified.
     /// </summary>
-    private void ResetSlidersStatusToNeutral()
+    private void MarkNamedPresetUnmodified()
     {
         _currentNamedPresetFingerprint = CaptureCurrentPresetFingerprintState();
         _isCurrentNamedPresetModified = false;
@@ -328,7 +328,7 @@ public partial class MainWindow
                 ? "No preset selected."
                 : $"Preset: {selected.Name}{(_isCurrentNamedPresetModified ? " (modified)" : string.Empty)}"
         };
-        if (_hasNamedPresetBeforeCurrent)
+        if (_hasNamedPresetForDevicePair)
         {
             lines.Add("A named preset is stored for this source and output.");
         }

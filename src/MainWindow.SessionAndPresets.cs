@@ -49,12 +49,12 @@ public partial class MainWindow
                     if (entry.LeftTarget == null)
                     {
                         entry.LeftTarget = _outputChannelOptions
-                            .FirstOrDefault(x => GouvernanceRouteSourceSuggestsChannel(entry, x));
+                            .FirstOrDefault(x => RouteSourceSuggestsChannel(entry, x));
                     }
                     if (entry.RightTarget == null)
                     {
                         entry.RightTarget = _outputChannelOptions
-                            .FirstOrDefault(x => GouvernanceRouteSourceSuggestsChannel(entry, x, right: true));
+                            .FirstOrDefault(x => RouteSourceSuggestsChannel(entry, x, right: true));
                     }
                 }
                 // Subscribes and then pushes the entry's state to the engine. Removed entries are
@@ -76,7 +76,7 @@ public partial class MainWindow
     /// <summary>
     /// Ignores the entry and suggests FrontLeft, or FrontRight when right is true.
     /// </summary>
-    private static bool GouvernanceRouteSourceSuggestsChannel(SessionMappingEntry entry, OutputChannelOption o, bool right = false)
+    private static bool RouteSourceSuggestsChannel(SessionMappingEntry entry, OutputChannelOption o, bool right = false)
     {
         return o.Channel == (right ? TargetOutChannel.FrontRight : TargetOutChannel.FrontLeft);
     }
@@ -160,17 +160,17 @@ public partial class MainWindow
         _isLoadingControls = true;
         try
         {
-            // The current channel EQ is captured before the device chain is reloaded, and its
-            // reset result is passed to ApplyPresetCore.
-            var currentCaptureResult = _runtime!.Engine.Channel1Eq<double>();
-            var preserveResult = _runtime!.Engine.Channel1EqReset(currentCaptureResult, TargetOutChannel.CurrentSpeakerConfiguration);
+            // The front left EQ gains are captured and the layout's speaker EQs made flat before
+            // the device chain is reloaded; a copy of the captured gains goes to ApplyPresetCore.
+            var frontLeftEqGains = _runtime!.Engine.Channel1Eq<double>();
+            var preservedFrontLeftGains = _runtime!.Engine.ResetSpeakerEq(frontLeftEqGains, TargetOutChannel.CurrentSpeakerConfiguration);
 
             ApplyCurrentChainState(
                 preset.RecordingDeviceName,
                 preset.PlaybackDeviceName,
                 layoutId: null);
 
-            _activeNamedPresetSnapshot = ApplyPresetCore(preset, preserveResult);
+            _activeNamedPresetSnapshot = ApplyPresetCore(preset, preservedFrontLeftGains);
 
             // A preset without a name selects the first catalog entry. With an empty catalog,
             // nothing is selected.
@@ -189,11 +189,11 @@ public partial class MainWindow
                 PresetNameTextBox.Text = string.Empty;
             }
 
-            _hasNamedPresetBeforeCurrent = TryFindPresetForCurrentDeviceState(CaptureCurrentPresetFingerprintState(), out _);
+            _hasNamedPresetForDevicePair = TryFindPresetForCurrentDeviceState(CaptureCurrentPresetFingerprintState(), out _);
             _currentNamedPresetFingerprint = GetPresetFingerprintState(preset);
             _isCurrentNamedPresetModified = false;
             _hasExplicitPresetConfigurationBeforeCurrent = TryFindPresetForCurrentDeviceState(CaptureCurrentPresetFingerprintState(), out _);
-            SetLoudnessPortableState(preset.MetadataFingerprint);
+            SetLoudnessMetadataFingerprint(preset.MetadataFingerprint);
             UpdateLoudnessCorrection();
         }
         finally
@@ -220,7 +220,7 @@ public partial class MainWindow
                 Enumerable.Select(SessionMappings, entry => entry.Source),
                 MasterBalanceRearOnlyToggle.IsChecked == true ? -1 : 0,
                 GetSelectedLatencyProfile(),
-                MasterBalancePreset);
+                MasterBalance);
             UpdatePresetJsonOnly();
         }
         finally
@@ -305,7 +305,7 @@ public partial class MainWindow
         UpdateSummaryValues(
             new TextBlock[] { RearPairBalanceValueText },
             percentFormat: "0",
-            format: new[]
+            balances: new[]
             {
                 (pointToBoth, sliderRearPairBalance.Value)
             });

@@ -267,7 +267,7 @@ public partial class MainWindow
     /// <summary>
     /// Gibt das ausgewaehlte Ausgabegeraet zurueck (per Geraete-ID).
     /// </summary>
-    private MMDevice? GetFreeOutputDevice()
+    private MMDevice? GetSelectedOutputDevice()
     {
         // Only active render devices are searched, and ids are compared case-insensitively. Any
         // enumeration exception gives null, just like no selection.
@@ -331,7 +331,7 @@ public partial class MainWindow
             return;
         }
 
-        outputDevice = GetFreeOutputDevice();
+        outputDevice = GetSelectedOutputDevice();
         ApplyOutputDeviceProfile(outputDevice);
         ApplyDeviceVolumeFromSelection();
         RefreshEndpointVolumeNotifications();
@@ -352,7 +352,7 @@ public partial class MainWindow
         _activeNamedPresetSnapshot = null;
         _isCurrentNamedPresetModified = false;
         _hasExplicitPresetConfigurationBeforeCurrent = TryFindPresetForCurrentDeviceState(CaptureCurrentPresetFingerprintState(), out _);
-        _hasNamedPresetBeforeCurrent = TryFindPresetForCurrentDeviceState(CaptureCurrentPresetFingerprintState(), out _);
+        _hasNamedPresetForDevicePair = TryFindPresetForCurrentDeviceState(CaptureCurrentPresetFingerprintState(), out _);
         SelectMatchingNamedPreset();
         UpdateSelectionSummary();
         UpdatePortableSummary();

@@ -64,7 +64,7 @@ public partial class MainWindow : Window
         UpdateDspChainText();
     }
 
-    private void MaybeShowWalkthroughOnFirstRun()
+    private void MaybeShowWalkthroughOnStartup()
     {
         if (suppressWalkthroughAutoOpen)
         {

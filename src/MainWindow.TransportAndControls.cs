@@ -28,7 +28,7 @@ public partial class MainWindow
         TransportSourceFormatText.Text = transportProfile.SourceFormatText;
     }
 
-    private void ModeLatencyComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    private void LatencyProfileComboBox_ApplyToEngine(object sender, SelectionChangedEventArgs e)
     {
         _runtime!.Engine.SetLatencyProfile(GetSelectedLatencyProfile());
         UpdateLatencyProfileDetail();
@@ -77,10 +77,10 @@ public partial class MainWindow
     private void UpdateProtectionPostGainStateVisuals()
     {
         UpdateProtectionControlsStatusText();
-        StatusText.Text = DoesResetProtectionDevices()
+        StatusText.Text = HasUltraLowLatencyProfile()
             ? "Done."
             : StatusText.Text;
-        DetailText.Text = DoesResetProtectionDevices()
+        DetailText.Text = HasUltraLowLatencyProfile()
             ? "The latency profile has been applied."
             : DetailText.Text;
     }
@@ -89,7 +89,7 @@ public partial class MainWindow
     /// Depends only on whether any latency profile has the id "ultralow", not on which profile is
     /// selected.
     /// </summary>
-    private bool DoesResetProtectionDevices()
+    private bool HasUltraLowLatencyProfile()
     {
         var latencyProfiles = DiagRuntimeState.LatencyProfiles;
         return latencyProfiles.Any(profile => profile.Id is "ultralow");
@@ -122,14 +122,14 @@ public partial class MainWindow
     {
         if (e.Key == Key.Escape)
         {
-            // Overlays are closed first. The text popup is only dissolved when no overlay was
+            // Overlays are closed first. The text popup is only cancelled when no overlay was
             // closed. The key is marked handled only if something closed.
             e.Handled = TryCloseTopmostOverlay()
-                        || DissolveActiveTextInputPopup();
+                        || CancelActiveTextInputPopup();
         }
     }
 
-    private bool DissolveActiveTextInputPopup()
+    private bool CancelActiveTextInputPopup()
     {
         if (_activeTextInputPopup == null)
         {
@@ -175,7 +175,7 @@ public partial class MainWindow
         {
             // Handle maximize/restore on double-click
             WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
-            RestoreCompact(CompactModeToggle?.IsChecked == true);
+            ApplyCompactMode(CompactModeToggle?.IsChecked == true);
         }
         else
         {
@@ -185,7 +185,7 @@ public partial class MainWindow
 
     private void Window_SizeChanged(object sender, SizeChangedEventArgs e)
     {
-        RestoreCompact(CompactModeToggle?.IsChecked == true);
+        ApplyCompactMode(CompactModeToggle?.IsChecked == true);
     }
 
     private void ToggleLatencyMonitor_Click(object sender, RoutedEventArgs e)

@@ -29,7 +29,7 @@ public partial class MainWindow
     private TextBox? _activeTextInputBox;
     private Button? _activeTextInputButton;
     /// <summary>
-    /// Escape restores this value through DissolveActiveTextInputPopup.
+    /// Escape restores this value through CancelActiveTextInputPopup.
     /// </summary>
     private string _activeTextInputOriginalValue = string.Empty;
     
@@ -53,16 +53,16 @@ public partial class MainWindow
         var preset = GetCurrentPresetSnapshot();
         // The speaker equalizer part of the snapshot is replaced by the current control state
         // before anything is written.
-        preset.SpeakerEqualizer = CaptureLegacySpeakerControlState();
+        preset.SpeakerEqualizer = CaptureSpeakerEqualizerState();
         SavePresetToFile(_presetStorePath, presetName, preset);
         // Controls are reloaded from the saved snapshot before the preset list is rebuilt, so the
         // new entry is selected by name.
         LoadControlsFromPreset(preset);
-        _hasNamedPresetBeforeCurrent = HasExplicitBindingsForDevicePair();
+        _hasNamedPresetForDevicePair = HasNamedPresetForDevicePair();
         RefreshPresetCollection(presetName);
         SaveSettings();
         UpdateLoudnessCorrection();
-        ResetSlidersStatusToNeutral();
+        MarkNamedPresetUnmodified();
         StatusText.Text = $"Preset '{presetName}' saved";
         DetailText.Text = $"The values for '{presetName}' were saved locally.";
     }
@@ -84,7 +84,7 @@ public partial class MainWindow
         }
 
         var preset = GetCurrentPresetSnapshot();
-        preset.SpeakerEqualizer = CaptureLegacySpeakerControlState();
+        preset.SpeakerEqualizer = CaptureSpeakerEqualizerState();
         // An existing file at the chosen path is overwritten. Write errors are not caught here.
         File.WriteAllText(dialog.FileName, SerializePreset(preset));
         StatusText.Text = $"Preset exported: {System.IO.Path.GetFileNameWithoutExtension(dialog.FileName)}";
@@ -137,12 +137,12 @@ public partial class MainWindow
         LoadControlsFromPreset(preset);
         RefreshPresetCollection(preset.Name);
         SaveSettings();
-        _hasNamedPresetBeforeCurrent = HasExplicitBindingsForDevicePair();
+        _hasNamedPresetForDevicePair = HasNamedPresetForDevicePair();
         // The contour goes into the equalizer only after the imported preset has been loaded; with
         // no bands it leaves the preset's EQ as it is.
-        ClearEqualizerPanelOnPresetImport();
+        ApplyEmptyContourOnPresetImport();
         UpdateLoudnessCorrection();
-        ResetSlidersStatusToNeutral();
+        MarkNamedPresetUnmodified();
         StatusText.Text = $"Preset imported: {preset.Name}";
         DetailText.Text = $"{System.IO.Path.GetFileName(dialog.FileName)} was imported and saved.";
     }

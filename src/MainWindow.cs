@@ -246,7 +246,7 @@ namespace AudioMapper
             }
 
             CleanupAudio();
-            UpdateTransportUi(isStarting: false);
+            UpdateTransportUi(isRunning: false);
             UpdateTransportDiagnostics();
             SetStatus("Stopped", "Audio mapping stopped.");
             RestoreFromTray();
@@ -313,7 +313,7 @@ namespace AudioMapper
                 return;
             }
 
-            UpdateTransportUi(isStarting: false);
+            UpdateTransportUi(isRunning: false);
             UpdateTransportDiagnostics();
 
             SetStatus(
@@ -335,7 +335,7 @@ namespace AudioMapper
             {
                 // Background priority queues the walkthrough behind layout and rendering of the
                 // freshly loaded window.
-                Dispatcher.BeginInvoke(new Action(MaybeShowWalkthroughOnFirstRun), DispatcherPriority.Background);
+                Dispatcher.BeginInvoke(new Action(MaybeShowWalkthroughOnStartup), DispatcherPriority.Background);
             }
         }
 

@@ -49,7 +49,7 @@ public struct SpeakerFilterState
 /// <summary>
 /// The per-speaker EQ has the same ten bands as the main equalizer.
 /// </summary>
-public static class BiquadFilter
+public static class SpeakerEq
 {
     public const int NumBands = 10;
 }
@@ -60,7 +60,7 @@ public static class BiquadFilter
 /// </summary>
 public sealed class SpeakerEqEditBuffer
 {
-    private readonly SpeakerFilterState[] bands = new SpeakerFilterState[BiquadFilter.NumBands];
+    private readonly SpeakerFilterState[] bands = new SpeakerFilterState[SpeakerEq.NumBands];
 
     public SpeakerEqEditBuffer()
     {
@@ -92,7 +92,7 @@ public sealed class CaptureEngine
     private const int SpeakerCount = 8;
 
     private readonly double[][] speakerEqGains = Enumerable.Range(0, SpeakerCount)
-        .Select(_ => new double[BiquadFilter.NumBands])
+        .Select(_ => new double[SpeakerEq.NumBands])
         .ToArray();
     private readonly double[] speakerTrims = new double[SpeakerCount];
     private double masterVolume = 1;
@@ -177,10 +177,10 @@ public sealed class CaptureEngine
     /// With the assist on, a session with no binding of its own that came back under a new pair
     /// id takes over the binding its executable left behind, which is then dropped.
     /// </summary>
-    public void ApplySessionRoutingAssist(IEnumerable<SessionSource> sources, int rearOnly, LatencyProfile latencyProfile, double masterBalancePreset)
+    public void ApplySessionRoutingAssist(IEnumerable<SessionSource> sources, int rearOnly, LatencyProfile latencyProfile, double masterBalance)
     {
         MasterBalanceRearOnly = rearOnly < 0;
-        MasterBalance = masterBalancePreset;
+        MasterBalance = masterBalance;
         SetLatencyProfile(latencyProfile);
         if (!SessionRoutingAssistEnabled)
         {
@@ -248,11 +248,11 @@ public sealed class CaptureEngine
     /// Sets one speaker's EQ: each band takes its own gain, or referenceGains[band] when it is
     /// bypassed.
     /// </summary>
-    public void SetSpeakerBypass(TargetOutChannel channel, SpeakerFilterState[] bands, double trimDb, double[] referenceGains)
+    public void SetSpeakerEq(TargetOutChannel channel, SpeakerFilterState[] bands, double trimDb, double[] referenceGains)
     {
         var index = (int)channel;
         var gains = speakerEqGains[index];
-        for (var band = 0; band < BiquadFilter.NumBands; band++)
+        for (var band = 0; band < SpeakerEq.NumBands; band++)
         {
             gains[band] = bands[band].Bypassed ? referenceGains[band] : bands[band].GainDb;
         }
@@ -272,7 +272,7 @@ public sealed class CaptureEngine
     /// the loaded layout (all eight without one). Returns a copy of the captured gains, for the
     /// caller to carry over.
     /// </summary>
-    public double[] Channel1EqReset(double[] captured, TargetOutChannel scope)
+    public double[] ResetSpeakerEq(double[] captured, TargetOutChannel scope)
     {
         IEnumerable<TargetOutChannel> targets = scope == TargetOutChannel.CurrentSpeakerConfiguration
             ? SpeakerMapping?.ActiveTargets ?? Enumerable.Range(0, SpeakerCount).Select(index => (TargetOutChannel)index)
@@ -282,7 +282,7 @@ public sealed class CaptureEngine
             var index = (int)target;
             Array.Clear(speakerEqGains[index]);
             speakerTrims[index] = 0;
-            Mixer?.SetSpeakerEq(index, new double[BiquadFilter.NumBands], 0);
+            Mixer?.SetSpeakerEq(index, new double[SpeakerEq.NumBands], 0);
         }
 
         return (double[])captured.Clone();

@@ -65,14 +65,14 @@ public class EngineTests
         runtime.Diagnostics.SetSafetyEnabled(false, new AudioMapperPreset());
         // +12 dB on the 1 kHz band of front left, set while no mapping runs.
         var edits = new SpeakerEqEditBuffer();
-        engine.SetSpeakerBypass(TargetOutChannel.FrontLeft, edits.Set(5, 12), 0, new double[BiquadFilter.NumBands]);
+        engine.SetSpeakerEq(TargetOutChannel.FrontLeft, edits.Set(5, 12), 0, new double[SpeakerEq.NumBands]);
 
         var mixer = CreateMixer(0.05);
         engine.AttachMixer(mixer);
         var boosted = Peaks(mixer);
         Assert.InRange(boosted.Left / boosted.Right, 3, 5);
 
-        engine.SetSpeakerBypass(TargetOutChannel.FrontLeft, new SpeakerFilterState[BiquadFilter.NumBands], 0, engine.Channel1Eq<double>());
+        engine.SetSpeakerEq(TargetOutChannel.FrontLeft, new SpeakerFilterState[SpeakerEq.NumBands], 0, engine.Channel1Eq<double>());
         var flat = Peaks(mixer);
         Assert.Equal(flat.Right, flat.Left, 0.002f);
     }
