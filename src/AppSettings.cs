@@ -31,7 +31,7 @@ public sealed class AppSettings
     /// <summary>
     /// "custom", a built-in preset key or "user:&lt;name&gt;".
     /// </summary>
-    public string PresetTag { get; set; } = "custom";
+    public string PresetTag { get; set; } = PresetStore.CustomPresetTag;
 
     public string? SourceDeviceId { get; set; }
 

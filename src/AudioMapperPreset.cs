@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using AudioCapture;
 
 namespace AudioMapper;
 
@@ -13,7 +14,7 @@ public sealed class AudioMapperPreset
     /// <summary>
     /// "custom", a built-in preset key, or "user:&lt;name&gt;" for a stored preset.
     /// </summary>
-    public string Tag { get; set; } = "custom";
+    public string Tag { get; set; } = PresetStore.CustomPresetTag;
 
     /// <summary>
     /// Endpoint id of the source device; empty when none.
@@ -59,12 +60,12 @@ public sealed class AudioMapperPreset
 
     public bool PerChannelEqMode { get; set; }
 
-    public string SpeakerConfigId { get; set; } = "stereo";
+    public string SpeakerConfigId { get; set; } = SpeakerConfigDefs.StereoId;
 
     [JsonRequired]
     public bool[] ActiveSpeakers { get; set; } = new bool[8];
 
-    public string LatencyProfile { get; set; } = "stable";
+    public string LatencyProfile { get; set; } = DiagRuntimeState.DefaultLatencyProfileId;
 
     public double MasterProtectionMaxGain { get; set; } = 1;
     public double FrontLeftChannelProtectionMaxGain { get; set; } = 1;

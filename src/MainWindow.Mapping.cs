@@ -347,7 +347,7 @@ public partial class MainWindow : Window
             var tone = new SignalGenerator(mixFormat.SampleRate, 1)
             {
                 Type = SignalGeneratorType.Sin,
-                Frequency = channel == 3 ? 60 : 440,
+                Frequency = channel == (int)TargetOutChannel.Lfe ? 60 : 440,
                 Gain = 0.25
             };
             var silence = new SignalGenerator(mixFormat.SampleRate, 1) { Gain = 0 };

@@ -28,7 +28,7 @@ namespace AudioMapper
             bool showSpeakerMeters = AreSpeakerMetersVisible;
             // Detailed monitors also require the speaker meters to be visible. Hiding the speaker
             // panel therefore stops both groups from updating and from fading.
-            bool showDetailedMonitors = AreDetailedMonitorsEnabled && AreSpeakerMetersVisible;
+            bool showDetailedMonitors = AreDetailedMonitorsEnabled && showSpeakerMeters;
 
             // The two reports follow the running chain while their panel is shown.
             if (DetailedMonitorsContent.Visibility == Visibility.Visible)
@@ -145,8 +145,8 @@ namespace AudioMapper
                         FrontDensityRadialValueText,
                         mixedWaveProvider.DensityReduction);
                     // The low, mid and high band arcs always take 26, 21 and 16 in that order. The
-                    // fade path passes the same numbers, so a change here has to be made in all
-                    // eight places.
+                    // fade path and ResetDetailedMeters pass the same numbers, so a change here has
+                    // to be made in all twelve places.
                     SetRadialArc(
                         FrontDensityLowArc,
                         mixedWaveProvider.LowBandDensityReduction,

@@ -59,7 +59,7 @@ public partial class MainWindow
 
         var inputTargetLevel = Math.Clamp(ApproximateDeviceMeterFromRelative(stats.InputPeakAbs), 0, MeterMaximum);
         var preMasterLevel = Math.Clamp(stats.MasterMeter, 0, MeterMaximum);
-        var inputTargetValue = Math.Clamp(ApproximateDeviceMeterFromRelative(stats.InputPeakAbs), 0, 100);
+        var inputTargetValue = Math.Clamp(ApproximateDeviceMeterFromRelative(stats.InputPeakAbs), 0, MeterMaximum);
         var preMasterValue = MeterValueFromLevel(_runtime!.Engine.MasterVolume * inputTargetLevel / MeterMaximum, MeterMaximum);
         // A ratio of pre-master to input; input 0 gives 0. Example: input 40 and master meter 60
         // give score 1.5, and 150 percent before clamping to MeterMaximum. A pre-master level below

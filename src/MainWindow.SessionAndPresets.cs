@@ -36,8 +36,7 @@ public partial class MainWindow
             foreach (SessionMappingEntry entry in e.NewItems)
             {
                 _outputChannelOptions ??= GetOutputChannelOptions();
-                if (_runtime!.Engine.SessionRouting.Bindings.TryGetValue(entry.PairId, out var bindingObj)
-                    && bindingObj is AudioRouting.SessionSourceBinding b)
+                if (_runtime!.Engine.SessionRouting.Bindings.TryGetValue(entry.PairId, out var b))
                 {
                     entry.Source.IsSelected = b.Enabled;
                     // A stored channel missing from the options gives a null target.
@@ -137,8 +136,7 @@ public partial class MainWindow
         {
             foreach (var entry in SessionMappings)
             {
-                if (_runtime!.Engine.SessionRouting.Bindings.TryGetValue(entry.PairId, out var bindingObj)
-                    && bindingObj is AudioRouting.SessionSourceBinding binding)
+                if (_runtime!.Engine.SessionRouting.Bindings.TryGetValue(entry.PairId, out var binding))
                 {
                     entry.Source.IsSelected = binding.Enabled;
                     entry.LeftTarget = _outputChannelOptions?.FirstOrDefault(option => (int)option.Channel == binding.Left);
@@ -235,8 +233,7 @@ public partial class MainWindow
 
     private void UpdatePresetJsonOnly()
     {
-        var preset = GetCurrentPresetSnapshot();
-        PresetJsonPreview.Text = SerializePreset(preset);
+        PresetJsonPreview.Text = SerializePreset(GetCurrentPresetSnapshot());
     }
 
     /// <summary>
@@ -265,8 +262,7 @@ public partial class MainWindow
         _isLoadingControls = true;
         try
         {
-            var value = 0.0;
-            sliderRearPairBalance.Value = Math.Clamp(value, -1.0, 1.0);
+            sliderRearPairBalance.Value = 0;
             SyncRearBalanceControls();
         }
         finally

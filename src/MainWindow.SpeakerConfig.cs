@@ -102,7 +102,7 @@ public partial class MainWindow
             activeButton.Tag = activeTargets.ToList();
             activeButton.Click += (_, _) =>
             {
-                var dlg = new ActiveSpeakerDialog(GetCurrentOutputDevice(), activeButton.Tag as HashSet<TargetOutChannel> ?? activeTargets) { Owner = this };
+                var dlg = new ActiveSpeakerDialog(GetCurrentOutputDevice(), activeTargets) { Owner = this };
                 if (dlg.ShowDialog() == true)
                 {
                     // The selection and summary change only when the speaker dialog returns true.
@@ -365,11 +365,9 @@ public partial class MainWindow
                 : SpeakerConfigFactory.GetActiveTargets());
 
         // A null altName means no other layout has the same speaker set.
-        var summaryText = routingSummary.altName != null
+        DetailText.Text = routingSummary.altName != null
             ? $"Same speaker set also appears as: {routingSummary.altName}. The input mapping was kept."
             : "Input mapping kept.";
-
-        DetailText.Text = summaryText;
         UpdateSpeakerLayoutSummary(definition.Id, GetCurrentOutputDevice());
     }
 }

@@ -136,10 +136,10 @@ public partial class MainWindow : Window
         if (PresetComboBox.SelectedItem is AudioMapperPreset item)
         {
             // With no selection, or an item without a tag, the result is "custom".
-            return item.Tag?.ToString() ?? "custom";
+            return item.Tag ?? PresetStore.CustomPresetTag;
         }
 
-        return "custom";
+        return PresetStore.CustomPresetTag;
     }
 
     private void SelectPreset(string presetTag)
@@ -147,7 +147,7 @@ public partial class MainWindow : Window
         foreach (var obj in PresetComboBox.Items)
         {
             if (obj is AudioMapperPreset item &&
-                string.Equals(item.Tag?.ToString(), presetTag, StringComparison.OrdinalIgnoreCase))
+                string.Equals(item.Tag, presetTag, StringComparison.OrdinalIgnoreCase))
             {
                 PresetComboBox.SelectedItem = item;
                 return;
@@ -279,7 +279,7 @@ public partial class MainWindow : Window
             var mixFormat = GetOutputDeviceMixFormat(outputDevice);
             var deviceChannels = mixFormat.Channels;
             var processingSampleRate = GetProcessingSampleRate(mixFormat.SampleRate);
-            var (bufferedMilliseconds, requestedLatencyMs, latencyLabel) = GetLatencyProfile(GetSelectedLatencyProfileTag());
+            var (bufferedMilliseconds, requestedLatencyMs, _) = GetLatencyProfile(GetSelectedLatencyProfileTag());
 
             stage = "creating source capture";
             capture = sourceDevice.UseLoopback

@@ -91,8 +91,7 @@ public partial class MainWindow
     /// </summary>
     private bool HasUltraLowLatencyProfile()
     {
-        var latencyProfiles = DiagRuntimeState.LatencyProfiles;
-        return latencyProfiles.Any(profile => profile.Id is "ultralow");
+        return DiagRuntimeState.LatencyProfiles.Any(profile => profile.Id is "ultralow");
     }
 
     private string? GetCurrentInputId() => GetCurrentInputDevice()?.ID;

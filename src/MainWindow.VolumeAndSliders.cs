@@ -21,8 +21,7 @@ namespace AudioMapper
             {
                 // The endpoint scalar is 0–1, and the slider works in whole percent. For example,
                 // 0.374 becomes 37.
-                var deviceVolume = Math.Round(outputDevice.AudioEndpointVolume.MasterVolumeLevelScalar * 100);
-                sliderMasterVolume.Value = deviceVolume;
+                sliderMasterVolume.Value = Math.Round(outputDevice.AudioEndpointVolume.MasterVolumeLevelScalar * 100);
             }
             finally
             {
@@ -48,8 +47,7 @@ namespace AudioMapper
                 // Converts the 0–100 slider to the endpoint's 0–1 scalar, clamped so an
                 // out-of-range slider value cannot reach the device. For example, 37 becomes
                 // 0.37f.
-                var volume = (float)Math.Clamp(sliderMasterVolume.Value / 100.0, 0.0, 1.0);
-                outputDevice.AudioEndpointVolume.MasterVolumeLevelScalar = volume;
+                outputDevice.AudioEndpointVolume.MasterVolumeLevelScalar = (float)Math.Clamp(sliderMasterVolume.Value / 100.0, 0.0, 1.0);
             }
             finally
             {
@@ -231,9 +229,9 @@ namespace AudioMapper
                 return;
             }
 
-            var tag = item.Tag?.ToString();
+            var tag = item.Tag;
             // The "custom" entry only marks edited settings and has no values to apply.
-            if (string.Equals(tag, "custom", StringComparison.Ordinal))
+            if (string.Equals(tag, PresetStore.CustomPresetTag, StringComparison.Ordinal))
             {
                 return;
             }
@@ -241,13 +239,13 @@ namespace AudioMapper
             suppressPresetSelection = true;
             // Tags starting with "user:" name saved presets. Every other non-null tag is a
             // built-in preset name, and a null tag falls back to "custom".
-            if (tag != null && tag.StartsWith("user:", StringComparison.OrdinalIgnoreCase))
+            if (tag != null && tag.StartsWith(PresetStore.UserPresetTagPrefix, StringComparison.OrdinalIgnoreCase))
             {
                 LoadSelectedNamedPreset();
             }
             else
             {
-                ApplyPreset(tag ?? "custom");
+                ApplyPreset(tag ?? PresetStore.CustomPresetTag);
             }
             suppressPresetSelection = false;
             // Restarting lets a running mapping pick up the preset values.

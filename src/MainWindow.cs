@@ -83,8 +83,7 @@ namespace AudioMapper
             {
                 // The embedded resource is tried first, and the file beside the executable is only
                 // a fallback.
-                var bitmapFrame = BitmapFrame.Create(new Uri("pack://application:,,,/Assets/SoundBossApp.ico", UriKind.Absolute));
-                Icon = bitmapFrame;
+                Icon = BitmapFrame.Create(new Uri("pack://application:,,,/Assets/SoundBossApp.ico", UriKind.Absolute));
                 return;
             }
             catch
@@ -96,8 +95,7 @@ namespace AudioMapper
                 return;
             }
 
-            var fallbackFrame = BitmapFrame.Create(new Uri(AppIconPath, UriKind.Absolute));
-            Icon = fallbackFrame;
+            Icon = BitmapFrame.Create(new Uri(AppIconPath, UriKind.Absolute));
         }
 
         public MainWindow()
@@ -113,7 +111,7 @@ namespace AudioMapper
             // The timers are created here but not started.
             levelDecayTimer = new DispatcherTimer
             {
-                Interval = TimeSpan.FromMilliseconds(120)
+                Interval = CompactMonitorInterval
             };
             levelDecayTimer.Tick += LevelDecayTimer_Tick;
 
@@ -284,7 +282,7 @@ namespace AudioMapper
             ApplyDefaultPairSettings();
             ApplyActiveSpeakerSelection(BuildDefaultActiveSpeakerMap(2), refreshMeters: false);
             SetEqBands(new double[10]);
-            SelectLatencyProfile("stable");
+            SelectLatencyProfile(AudioCapture.DiagRuntimeState.DefaultLatencyProfileId);
             LoadCustomPresets();
             ReloadSessionMappings(checkByProcessName: true);
 
