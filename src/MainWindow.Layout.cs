@@ -15,7 +15,6 @@ using AudioCapture;
 using NAudio.CoreAudioApi;
 using System.IO.Pipes;
 using System.Collections.Concurrent;
-using System.Runtime.CompilerServices;
 
 namespace AudioMapper;
 

@@ -16,7 +16,6 @@ using AudioCapture;
 using NAudio.CoreAudioApi;
 using System.IO.Pipes;
 using System.Collections.Concurrent;
-using System.Runtime.CompilerServices;
 using static AudioMapper.PresetStore;
 using static AudioCapture.OutputChannelOption;
 

@@ -14,7 +14,6 @@ using AudioCapture;
 using NAudio.CoreAudioApi;
 using System.IO.Pipes;
 using System.Collections.Concurrent;
-using System.Runtime.CompilerServices;
 using static AudioMapper.PresetStore;
 
 namespace AudioMapper;
