@@ -101,7 +101,7 @@ public partial class MainWindow
                 }
 
                 var source = new SessionSource(processId, processName, string.IsNullOrWhiteSpace(session.DisplayName) ? processName : session.DisplayName);
-                // A program with several sessions on the endpoint is listed once.
+                // A process with several sessions on the endpoint is listed once.
                 if (SessionMappings.Any(entry => entry.PairId == source.PairId))
                 {
                     continue;

@@ -22,7 +22,7 @@ public partial class MainWindow : Window
 {
     /// <summary>
     /// These controls are created in code. InitializeComponent attaches their handlers and places
-    /// each one exactly once into the DockPanel tree.
+    /// each one exactly once into the window's tree.
     /// </summary>
     internal Button StartMapping = new() { Content = "Start" };
     internal Button StopMapping = new() { Content = "Stop" };

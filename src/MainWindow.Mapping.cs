@@ -380,7 +380,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Each toggle raises RouteToggle_Changed, which writes the same value back.
+    /// A toggle whose state changes raises RouteToggle_Changed, which writes the same value back.
     /// </summary>
     private void SyncRouteButtonsFromState()
     {

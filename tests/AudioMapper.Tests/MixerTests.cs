@@ -247,7 +247,7 @@ public class MixerTests
         chain.Play(n => (Sine(n, 200, 3), Sine(n, 200, 3)), 1);
         Assert.True(mixer.GetLiveStats().FrontLeftPeakRisk > 0.5);
 
-        // 10 s of quiet signal, decayed as the level timer does every 100 ms.
+        // 10 s of quiet signal in 100 ms blocks, each followed by the level timer's 0.78 decay.
         for (var tick = 0; tick < 100; tick++)
         {
             chain.Play(n => (Sine(n, 200, 0.2), Sine(n, 200, 0.2)), 0.1);
