@@ -58,7 +58,6 @@ public partial class MainWindow
 
         var inputTargetLevel = Math.Clamp(ApproximateDeviceMeterFromRelative(stats.InputPeakAbs), 0, MeterMaximum);
         var preMasterLevel = Math.Clamp(stats.MasterMeter, 0, MeterMaximum);
-        var inputTargetValue = Math.Clamp(ApproximateDeviceMeterFromRelative(stats.InputPeakAbs), 0, MeterMaximum);
         var preMasterValue = MeterValueFromLevel(_runtime!.Engine.MasterVolume * inputTargetLevel / MeterMaximum, MeterMaximum);
         // A ratio of pre-master to input; input 0 gives 0. Example: input 40 and master meter 60
         // give score 1.5, and 150 percent before clamping to MeterMaximum. A pre-master level below
@@ -71,7 +70,7 @@ public partial class MainWindow
         {
             meter.Value = inputTargetLevel / MeterMaximum;
             // de-DE formats with a decimal comma whatever the system culture is.
-            value.Text = inputTargetValue.ToString(new CultureInfo("de-DE"));
+            value.Text = inputTargetLevel.ToString(new CultureInfo("de-DE"));
         }
 
         foreach (var (meter, value) in preMasterPairs)
